@@ -148,7 +148,7 @@ namespace VelreFen.Visa
                 {
                     // Subscriber exceptions are swallowed so none propagate back into the native
                     // callback. The callback always returns 0.
-                    _serviceRequestDelegate(this, new VisaEventArgs(inEventType));
+                    _serviceRequestDelegate(this, new VisaEventArgs((EventType)inEventType));
                 }
                 catch (Exception)
                 {

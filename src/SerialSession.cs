@@ -1,5 +1,6 @@
 using System;
 using Ivi.Visa;
+using VelreFen.Visa.Internal;
 
 namespace VelreFen.Visa
 {

@@ -582,7 +582,7 @@ namespace VelreFen.Visa
         {
             // The int and EventType overloads always use the queue mechanism. Handler-based
             // delivery is managed separately, by the service request event in MessageBasedSession.
-            int status = NativeMethods.viDisableEvent(Handle, eventType, (int)EventMechanism.ViQueue);
+            int status = NativeMethods.viDisableEvent(Handle, (ViEventType)eventType, (int)EventMechanism.ViQueue);
             NativeErrorHandler.CheckAndThrow(status);
         }        
         /// <summary>
@@ -591,7 +591,7 @@ namespace VelreFen.Visa
         /// <param name="eventType">Specifies which event mechanisms to discard.</param>
         public void DiscardEvents(EventType eventType)
         {
-            int status = NativeMethods.viDiscardEvents(Handle, eventType, (int)EventMechanism.ViQueue);
+            int status = NativeMethods.viDiscardEvents(Handle, (ViEventType)eventType, (int)EventMechanism.ViQueue);
             NativeErrorHandler.CheckAndThrow(status);
         }        
         /// <summary>
@@ -601,7 +601,7 @@ namespace VelreFen.Visa
         public void EnableEvent(EventType eventType)
         {
             // The final 0 is the filter context argument, which is always passed as zero here.
-            int status = NativeMethods.viEnableEvent(Handle, eventType, (int)EventMechanism.ViQueue, 0);
+            int status = NativeMethods.viEnableEvent(Handle, (ViEventType)eventType, (int)EventMechanism.ViQueue, 0);
             NativeErrorHandler.CheckAndThrow(status);
         }        
 
@@ -809,12 +809,12 @@ namespace VelreFen.Visa
             int outHandleFromEvent;
             // The native call also returns an event context handle, and it is handed to
             // NativeVisaEventArgs together with the event type.
-            int waitStatus = NativeMethods.viWaitOnEvent(Handle, eventType, timeoutMilliseconds, out responseEventType, out outHandleFromEvent);
+            int waitStatus = NativeMethods.viWaitOnEvent(Handle, (ViEventType)eventType, timeoutMilliseconds, out responseEventType, out outHandleFromEvent);
             NativeErrorHandler.CheckAndThrow(waitStatus);
             // status is assigned only after CheckAndThrow returns, so the out value is always a
             // status that check accepted.
             status = (EventQueueStatus)waitStatus;
-            VisaEventArgs eventArgs = new VisaEventArgs(responseEventType);
+            VisaEventArgs eventArgs = new VisaEventArgs((EventType)responseEventType);
             return new NativeVisaEventArgs(eventArgs, outHandleFromEvent);
         }
 
@@ -823,10 +823,10 @@ namespace VelreFen.Visa
           ViEventType result;
           // IntPtr.Zero requests no event context, so this path returns only the event type that
           // occurred.
-          var waitStatus = NativeMethods.viWaitOnEvent(Handle, eventType, timeoutMilliseconds, out result, IntPtr.Zero);
+          var waitStatus = NativeMethods.viWaitOnEvent(Handle, (ViEventType)eventType, timeoutMilliseconds, out result, IntPtr.Zero);
           NativeErrorHandler.CheckAndThrow(waitStatus);
           status = (EventQueueStatus)waitStatus;
-          return new VisaEventArgs(result);
+          return new VisaEventArgs((EventType)result);
         }
 
         /// <summary>
