@@ -1,0 +1,766 @@
+/*
+ * RallaVan32: a stand-in for the native VISA library RallaVan32.dll, which can't be had here.
+ * It is not a VISA implementation: it simulates a resource manager and, for every resource named
+ * in the text file that RALLAVAN32_RESOURCES points at, one echo instrument that hands back what
+ * was written to it. Each entry point carries the export ordinal (#n) the project binds it by.
+ * Built with gcc -shared -fPIC -pthread into a file named RallaVan32.dll (RallaVan32.targets).
+ */
+#include <pthread.h>
+#include <regex.h>
+#include <stdint.h>
+#include <stdio.h>
+#include <stdlib.h>
+#include <string.h>
+#include <strings.h>
+#include <time.h>
+
+#define EXPORT(ord) __asm__("\"#" #ord "\"")
+
+#define VI_SUCCESS 0
+#define VI_SUCCESS_TERM_CHAR 0x3FFF0005
+#define VI_SUCCESS_MAX_CNT 0x3FFF0006
+#define VI_ERR(code) ((int)(0xBFFF0000u | (code)))
+#define VI_ERROR_INV_OBJECT VI_ERR(0x0E)
+#define VI_ERROR_INV_EXPR VI_ERR(0x10)
+#define VI_ERROR_RSRC_NFOUND VI_ERR(0x11)
+#define VI_ERROR_INV_RSRC_NAME VI_ERR(0x12)
+#define VI_ERROR_TMO VI_ERR(0x15)
+#define VI_ERROR_NSUP_ATTR VI_ERR(0x1D)
+
+#define ATTR_RSRC_CLASS 0xBFFF0001u
+#define ATTR_RSRC_NAME 0xBFFF0002u
+#define ATTR_RSRC_IMPL_VERSION 0x3FFF0003u
+#define ATTR_SEND_END_EN 0x3FFF0016u
+#define ATTR_TERMCHAR 0x3FFF0018u
+#define ATTR_TMO_VALUE 0x3FFF001Au
+#define ATTR_ASRL_BAUD 0x3FFF0021u
+#define ATTR_ASRL_DATA_BITS 0x3FFF0022u
+#define ATTR_ASRL_PARITY 0x3FFF0023u
+#define ATTR_ASRL_STOP_BITS 0x3FFF0024u
+#define ATTR_ASRL_FLOW_CNTRL 0x3FFF0025u
+#define ATTR_TERMCHAR_EN 0x3FFF0038u
+#define ATTR_MANF_ID 0x3FFF00D9u
+#define ATTR_MODEL_CODE 0x3FFF00DFu
+#define ATTR_INTF_INST_NAME 0xBFFF00E9u
+#define ATTR_INTF_TYPE 0x3FFF0171u
+#define ATTR_GPIB_PRIMARY_ADDR 0x3FFF0172u
+#define ATTR_GPIB_SECONDARY_ADDR 0x3FFF0173u
+#define ATTR_RSRC_MANF_NAME 0xBFFF0174u
+#define ATTR_RSRC_MANF_ID 0x3FFF0175u
+#define ATTR_INTF_NUM 0x3FFF0176u
+#define ATTR_TCPIP_ADDR 0xBFFF0195u
+#define ATTR_TCPIP_HOSTNAME 0xBFFF0196u
+#define ATTR_TCPIP_PORT 0x3FFF0197u
+#define ATTR_TCPIP_DEVICE_NAME 0xBFFF0199u
+#define ATTR_USB_SERIAL_NUM 0xBFFF01A0u
+#define ATTR_USB_INTFC_NUM 0x3FFF01A1u
+#define ATTR_TCPIP_IS_HISLIP 0x3FFF0303u
+#define ATTR_FIND_TIMEOUT 0x0FAF0001u
+#define ATTR_FIND_MODE 0x0FAF0002u
+#define ATTR_LXI_FIRST 0x8FAF0003u
+
+#define INTF_TCPIP 6
+#define INTF_RSNRP 0x8100
+#define STR_MAX 256
+#define LXI_COUNT 6
+
+enum kind { K_NONE, K_RM, K_SESSION, K_FIND, K_EVENT };
+
+typedef struct {
+    uint32_t id;
+    int num;
+    char str[STR_MAX];
+} attr_t;
+
+/* A resource the file lists: its expanded name and the LXI strings after it. */
+typedef struct {
+    char name[STR_MAX];
+    char lxi[LXI_COUNT][STR_MAX];
+} rsrc_t;
+
+typedef struct {
+    char alias[STR_MAX];
+    char target[STR_MAX];
+} alias_t;
+
+/* One message written to an instrument; it ends with END. */
+typedef struct msg {
+    struct msg *next;
+    size_t len, pos;
+    unsigned char data[];
+} msg_t;
+
+/* The echo instrument behind a resource, shared by every session opened on it. */
+typedef struct instr {
+    struct instr *next;
+    char name[STR_MAX];
+    msg_t *head, *tail;
+} instr_t;
+
+typedef struct {
+    int kind;
+    attr_t *attrs;
+    int nattrs;
+    /* resource manager */
+    rsrc_t *rsrcs;
+    int nrsrcs;
+    alias_t *aliases;
+    int naliases;
+    /* find list: the matching entries, each with its LXI strings */
+    rsrc_t *found;
+    int nfound, next;
+    /* session */
+    instr_t *instr;
+} obj_t;
+
+/* A parsed resource name. */
+typedef struct {
+    int type, num, port, prim, sec, manf, model, intf;
+    char prefix[8], cls[8], exp[STR_MAX], alias[STR_MAX], host[STR_MAX], dev[STR_MAX], serial[STR_MAX];
+} parsed_t;
+
+static pthread_mutex_t g_mx = PTHREAD_MUTEX_INITIALIZER;
+static pthread_cond_t g_cv = PTHREAD_COND_INITIALIZER;
+static obj_t **g_objs;
+static int g_nobjs = 1; /* handle 0 is never given out */
+static instr_t *g_instrs;
+
+static void copy_str(char *dst, const char *src)
+{
+    snprintf(dst, STR_MAX, "%s", src);
+}
+
+static obj_t *get_obj(int h, int kind)
+{
+    if (h <= 0 || h >= g_nobjs || !g_objs[h] || (kind && g_objs[h]->kind != kind))
+        return NULL;
+    return g_objs[h];
+}
+
+static int new_obj(int kind)
+{
+    if ((g_nobjs & (g_nobjs - 1)) == 0 || g_nobjs == 1)
+        g_objs = realloc(g_objs, sizeof(obj_t *) * (size_t)(g_nobjs * 2));
+    g_objs[g_nobjs] = calloc(1, sizeof(obj_t));
+    g_objs[g_nobjs]->kind = kind;
+    return g_nobjs++;
+}
+
+static attr_t *find_attr(obj_t *o, uint32_t id)
+{
+    for (int i = 0; i < o->nattrs; i++)
+        if (o->attrs[i].id == id)
+            return &o->attrs[i];
+    return NULL;
+}
+
+static attr_t *put_attr(obj_t *o, uint32_t id)
+{
+    attr_t *a = find_attr(o, id);
+    if (a)
+        return a;
+    o->attrs = realloc(o->attrs, sizeof(attr_t) * (size_t)(o->nattrs + 1));
+    a = &o->attrs[o->nattrs++];
+    memset(a, 0, sizeof *a);
+    a->id = id;
+    return a;
+}
+
+static void set_num(obj_t *o, uint32_t id, int v)
+{
+    put_attr(o, id)->num = v;
+}
+
+static void set_str(obj_t *o, uint32_t id, const char *v)
+{
+    copy_str(put_attr(o, id)->str, v);
+}
+
+static int get_num(obj_t *o, uint32_t id)
+{
+    attr_t *a = find_attr(o, id);
+    return a ? a->num : 0;
+}
+
+/* ---- resource names ---- */
+
+static int parse_uint(const char *s, int *v)
+{
+    char *end;
+    if (!*s)
+        return 0;
+    long n = strtol(s, &end, 0);
+    if (*end || n < 0 || n > 0xFFFF)
+        return 0;
+    *v = (int)n;
+    return 1;
+}
+
+/* Parses a resource name without aliases; 0 when it is not a VISA resource name. */
+static int parse_plain(const char *name, parsed_t *p)
+{
+    char buf[STR_MAX], *tok[8];
+    int n = 0;
+    memset(p, 0, sizeof *p);
+    copy_str(buf, name);
+    for (char *s = buf;; ) {
+        if (n == 8)
+            return 0;
+        tok[n++] = s;
+        char *sep = strstr(s, "::");
+        if (!sep)
+            break;
+        *sep = 0;
+        s = sep + 2;
+    }
+    for (int i = 0; i < n; i++)
+        if (!*tok[i])
+            return 0;
+    /* the first token is the interface prefix with an optional board number */
+    size_t plen = 0;
+    while (tok[0][plen] && !(tok[0][plen] >= '0' && tok[0][plen] <= '9'))
+        plen++;
+    if (plen == 0 || plen >= sizeof p->prefix)
+        return 0;
+    for (size_t i = 0; i < plen; i++)
+        p->prefix[i] = (char)(tok[0][i] >= 'a' && tok[0][i] <= 'z' ? tok[0][i] - 32 : tok[0][i]);
+    if (tok[0][plen]) {
+        for (const char *d = tok[0] + plen; *d; d++)
+            if (*d < '0' || *d > '9')
+                return 0;
+        if (!parse_uint(tok[0] + plen, &p->num))
+            return 0;
+    }
+    char **arg = tok + 1;
+    int nargs = n - 1;
+    const char *last = nargs ? arg[nargs - 1] : "";
+    strcpy(p->cls, "INSTR");
+    p->sec = 0xFFFF;
+    if (!strcmp(p->prefix, "TCPIP")) {
+        p->type = INTF_TCPIP;
+        if (!strcasecmp(last, "SOCKET")) {
+            if (nargs != 3 || !parse_uint(arg[1], &p->port))
+                return 0;
+            strcpy(p->cls, "SOCKET");
+            copy_str(p->host, arg[0]);
+            snprintf(p->exp, STR_MAX, "TCPIP%d::%s::%d::SOCKET", p->num, p->host, p->port);
+            return 1;
+        }
+        if (!strcasecmp(last, "INSTR"))
+            nargs--;
+        if (nargs < 1 || nargs > 2)
+            return 0;
+        copy_str(p->host, arg[0]);
+        copy_str(p->dev, nargs == 2 ? arg[1] : "inst0");
+        snprintf(p->exp, STR_MAX, "TCPIP%d::%s::%s::INSTR", p->num, p->host, p->dev);
+        return 1;
+    }
+    if (!strcmp(p->prefix, "GPIB")) {
+        p->type = 1;
+        if (nargs == 1 && !strcasecmp(last, "INTFC")) {
+            strcpy(p->cls, "INTFC");
+            snprintf(p->exp, STR_MAX, "GPIB%d::INTFC", p->num);
+            return 1;
+        }
+        if (!strcasecmp(last, "INSTR"))
+            nargs--;
+        if (nargs < 1 || nargs > 2 || !parse_uint(arg[0], &p->prim) || p->prim > 30 ||
+            (nargs == 2 && (!parse_uint(arg[1], &p->sec) || p->sec > 31)))
+            return 0;
+        if (nargs == 2)
+            snprintf(p->exp, STR_MAX, "GPIB%d::%d::%d::INSTR", p->num, p->prim, p->sec);
+        else
+            snprintf(p->exp, STR_MAX, "GPIB%d::%d::INSTR", p->num, p->prim);
+        return 1;
+    }
+    if (!strcmp(p->prefix, "ASRL")) {
+        p->type = 4;
+        if (!strcasecmp(last, "INSTR"))
+            nargs--;
+        if (nargs != 0)
+            return 0;
+        snprintf(p->exp, STR_MAX, "ASRL%d::INSTR", p->num);
+        return 1;
+    }
+    if (!strcmp(p->prefix, "VXI")) {
+        p->type = 2;
+        if (!strcasecmp(last, "INSTR"))
+            nargs--;
+        if (nargs != 1 || !parse_uint(arg[0], &p->prim))
+            return 0;
+        snprintf(p->exp, STR_MAX, "VXI%d::%d::INSTR", p->num, p->prim);
+        return 1;
+    }
+    if (!strcmp(p->prefix, "RSIB")) {
+        p->type = INTF_TCPIP;
+        if (!strcasecmp(last, "INSTR"))
+            nargs--;
+        if (nargs != 1)
+            return 0;
+        copy_str(p->host, arg[0]);
+        snprintf(p->exp, STR_MAX, "RSIB%d::%s::INSTR", p->num, p->host);
+        return 1;
+    }
+    if (!strcmp(p->prefix, "USB") || !strcmp(p->prefix, "RSNRP")) {
+        int usb = !strcmp(p->prefix, "USB");
+        p->type = usb ? 7 : INTF_RSNRP;
+        if (usb && !strcasecmp(last, "RAW"))
+            strcpy(p->cls, "RAW");
+        if (!strcasecmp(last, "INSTR") || !strcmp(p->cls, "RAW"))
+            nargs--;
+        if (nargs < 3 || nargs > (usb ? 4 : 3) || !parse_uint(arg[0], &p->manf) || !parse_uint(arg[1], &p->model) ||
+            (nargs == 4 && !parse_uint(arg[3], &p->intf)))
+            return 0;
+        copy_str(p->serial, arg[2]);
+        int len = snprintf(p->exp, STR_MAX, "%s%d::0x%04X::0x%04X::%s", p->prefix, p->num, p->manf, p->model, p->serial);
+        if (nargs == 4)
+            len += snprintf(p->exp + len, STR_MAX - (size_t)len, "::%d", p->intf);
+        snprintf(p->exp + len, STR_MAX - (size_t)len, "::%s", p->cls);
+        return 1;
+    }
+    return 0;
+}
+
+/* Parses a resource name, resolving the resource manager's aliases first. */
+static int parse_name(obj_t *rm, const char *name, parsed_t *p)
+{
+    for (int i = 0; i < rm->naliases; i++)
+        if (!strcasecmp(rm->aliases[i].alias, name)) {
+            if (!parse_plain(rm->aliases[i].target, p))
+                return 0;
+            copy_str(p->alias, rm->aliases[i].alias);
+            return 1;
+        }
+    return parse_plain(name, p);
+}
+
+static void trim(char *s)
+{
+    size_t n = strlen(s);
+    while (n && (s[n - 1] == '\n' || s[n - 1] == '\r' || s[n - 1] == ' ' || s[n - 1] == '\t'))
+        s[--n] = 0;
+    size_t lead = strspn(s, " \t");
+    memmove(s, s + lead, n - lead + 1);
+}
+
+/* Reads the instruments present from the file RALLAVAN32_RESOURCES names. */
+static void load_resources(obj_t *rm)
+{
+    const char *path = getenv("RALLAVAN32_RESOURCES");
+    FILE *f = path ? fopen(path, "r") : NULL;
+    char line[2048];
+    parsed_t p;
+    if (!f)
+        return;
+    while (fgets(line, sizeof line, f)) {
+        trim(line);
+        if (!*line || *line == '#')
+            continue;
+        char *eq = strchr(line, '=');
+        if (eq && !memchr(line, '|', (size_t)(eq - line))) {
+            *eq = 0;
+            trim(line);
+            trim(eq + 1);
+            rm->aliases = realloc(rm->aliases, sizeof(alias_t) * (size_t)(rm->naliases + 1));
+            copy_str(rm->aliases[rm->naliases].alias, line);
+            copy_str(rm->aliases[rm->naliases++].target, eq + 1);
+            continue;
+        }
+        char *field = strchr(line, '|');
+        if (field)
+            *field++ = 0;
+        trim(line);
+        if (!parse_plain(line, &p))
+            continue;
+        rm->rsrcs = realloc(rm->rsrcs, sizeof(rsrc_t) * (size_t)(rm->nrsrcs + 1));
+        rsrc_t *r = &rm->rsrcs[rm->nrsrcs++];
+        memset(r, 0, sizeof *r);
+        copy_str(r->name, p.exp);
+        for (int i = 0; i < LXI_COUNT && field; i++) {
+            char *next = strchr(field, '|');
+            if (next)
+                *next++ = 0;
+            trim(field);
+            copy_str(r->lxi[i], field);
+            field = next;
+        }
+    }
+    fclose(f);
+}
+
+static int find_rsrc(obj_t *rm, const char *exp)
+{
+    for (int i = 0; i < rm->nrsrcs; i++)
+        if (!strcasecmp(rm->rsrcs[i].name, exp))
+            return i;
+    return -1;
+}
+
+static instr_t *get_instr(const char *name)
+{
+    instr_t *in;
+    for (in = g_instrs; in; in = in->next)
+        if (!strcasecmp(in->name, name))
+            return in;
+    in = calloc(1, sizeof *in);
+    copy_str(in->name, name);
+    in->next = g_instrs;
+    g_instrs = in;
+    return in;
+}
+
+/* Waits on the library's condition until the deadline; 0 once it has passed. */
+static int wait_until(const struct timespec *deadline)
+{
+    if (!deadline) {
+        pthread_cond_wait(&g_cv, &g_mx);
+        return 1;
+    }
+    return pthread_cond_timedwait(&g_cv, &g_mx, deadline) == 0;
+}
+
+/* The deadline for a VISA timeout in milliseconds; NULL for VI_TMO_INFINITE. */
+static struct timespec *deadline_after(int ms, struct timespec *ts)
+{
+    if (ms == -1)
+        return NULL;
+    clock_gettime(CLOCK_REALTIME, ts);
+    ts->tv_sec += ms / 1000;
+    ts->tv_nsec += (long)(ms % 1000) * 1000000L;
+    if (ts->tv_nsec >= 1000000000L) {
+        ts->tv_sec++;
+        ts->tv_nsec -= 1000000000L;
+    }
+    return ts;
+}
+
+/* ---- exported entry points ---- */
+
+int viOpenDefaultRM(int *vi) EXPORT(141);
+int viOpenDefaultRM(int *vi)
+{
+    pthread_mutex_lock(&g_mx);
+    int h = new_obj(K_RM);
+    obj_t *rm = g_objs[h];
+    set_str(rm, ATTR_RSRC_MANF_NAME, "RallaVan32 VISA stand-in");
+    set_num(rm, ATTR_RSRC_MANF_ID, 0x0FFF);
+    set_num(rm, ATTR_RSRC_IMPL_VERSION, 0x00500800);
+    set_num(rm, ATTR_FIND_TIMEOUT, 1000);
+    set_num(rm, ATTR_FIND_MODE, 1);
+    load_resources(rm);
+    *vi = h;
+    pthread_mutex_unlock(&g_mx);
+    return VI_SUCCESS;
+}
+
+static int viCloseLocked(int vi)
+{
+    obj_t *o = get_obj(vi, 0);
+    if (!o)
+        return VI_ERROR_INV_OBJECT;
+    g_objs[vi] = NULL;
+    free(o->attrs);
+    free(o->rsrcs);
+    free(o->aliases);
+    free(o->found);
+    free(o);
+    pthread_cond_broadcast(&g_cv);
+    return VI_SUCCESS;
+}
+
+int viClose(int vi) EXPORT(132);
+int viClose(int vi)
+{
+    pthread_mutex_lock(&g_mx);
+    int status = viCloseLocked(vi);
+    pthread_mutex_unlock(&g_mx);
+    return status;
+}
+
+int viGetAttribute(int vi, uint32_t id, void *value) EXPORT(133);
+int viGetAttribute(int vi, uint32_t id, void *value)
+{
+    int status = VI_SUCCESS;
+    pthread_mutex_lock(&g_mx);
+    obj_t *o = get_obj(vi, 0);
+    attr_t *a = o ? find_attr(o, id) : NULL;
+    if (!o)
+        status = VI_ERROR_INV_OBJECT;
+    else if (!a)
+        status = VI_ERROR_NSUP_ATTR;
+    else if (id & 0x80000000u)
+        strcpy(value, a->str);
+    else
+        *(int32_t *)value = a->num;
+    pthread_mutex_unlock(&g_mx);
+    return status;
+}
+
+/* The top bit of the attribute's code says the value is a string pointer, else a 32-bit number. */
+int viSetAttribute(int vi, uint32_t id, intptr_t value) EXPORT(134);
+int viSetAttribute(int vi, uint32_t id, intptr_t value)
+{
+    pthread_mutex_lock(&g_mx);
+    obj_t *o = get_obj(vi, 0);
+    if (o && (id & 0x80000000u))
+        set_str(o, id, (const char *)value);
+    else if (o)
+        set_num(o, id, (int32_t)value);
+    pthread_mutex_unlock(&g_mx);
+    return o ? VI_SUCCESS : VI_ERROR_INV_OBJECT;
+}
+
+int viParseRsrcEx(int rm, const char *name, uint16_t *type, uint16_t *num, char *cls, char *exp, char *alias) EXPORT(147);
+int viParseRsrcEx(int rm, const char *name, uint16_t *type, uint16_t *num, char *cls, char *exp, char *alias)
+{
+    parsed_t p;
+    int status = VI_SUCCESS;
+    pthread_mutex_lock(&g_mx);
+    obj_t *o = get_obj(rm, K_RM);
+    if (!o)
+        status = VI_ERROR_INV_OBJECT;
+    else if (!parse_name(o, name, &p))
+        status = VI_ERROR_INV_RSRC_NAME;
+    else {
+        *type = (uint16_t)p.type;
+        *num = (uint16_t)p.num;
+        strcpy(cls, p.cls);
+        strcpy(exp, p.exp);
+        strcpy(alias, p.alias);
+    }
+    pthread_mutex_unlock(&g_mx);
+    return status;
+}
+
+/* Turns a VISA find expression into an anchored POSIX extended expression. */
+static void find_to_regex(const char *expr, char *re, size_t size)
+{
+    size_t n = 0;
+    re[n++] = '^';
+    re[n++] = '(';
+    for (const char *s = expr; *s && n + 4 < size; s++) {
+        if (*s == '?')
+            re[n++] = '.';
+        else if (*s == '\\' && s[1])
+            re[n++] = *s++, re[n++] = *s;
+        else if (strchr(".^${}", *s))
+            re[n++] = '\\', re[n++] = *s;
+        else
+            re[n++] = *s;
+    }
+    re[n++] = ')';
+    re[n++] = '$';
+    re[n] = 0;
+}
+
+/* Copies the next entry of a find list out and makes its LXI strings the list's attributes. */
+static int next_found(obj_t *list, char *desc)
+{
+    if (list->next >= list->nfound)
+        return VI_ERROR_RSRC_NFOUND;
+    rsrc_t *r = &list->found[list->next++];
+    strcpy(desc, r->name);
+    for (int i = 0; i < LXI_COUNT; i++)
+        set_str(list, ATTR_LXI_FIRST + (uint32_t)i, r->lxi[i]);
+    return VI_SUCCESS;
+}
+
+int viFindRsrc(int rm, const char *expr, int *vi, int *count, char *desc) EXPORT(129);
+int viFindRsrc(int rm, const char *expr, int *vi, int *count, char *desc)
+{
+    char re[2048];
+    regex_t rx;
+    int status = VI_SUCCESS;
+    *vi = 0;
+    *count = 0;
+    pthread_mutex_lock(&g_mx);
+    obj_t *o = get_obj(rm, K_RM);
+    find_to_regex(expr, re, sizeof re);
+    if (!o)
+        status = VI_ERROR_INV_OBJECT;
+    else if (regcomp(&rx, re, REG_EXTENDED | REG_ICASE | REG_NOSUB))
+        status = VI_ERROR_INV_EXPR;
+    else {
+        int h = new_obj(K_FIND);
+        obj_t *list = g_objs[h];
+        list->found = calloc((size_t)(o->nrsrcs + o->naliases) + 1, sizeof(rsrc_t));
+        for (int i = 0; i < o->nrsrcs; i++)
+            if (regexec(&rx, o->rsrcs[i].name, 0, NULL, 0) == 0)
+                list->found[list->nfound++] = o->rsrcs[i];
+        for (int i = 0; i < o->naliases; i++)
+            if (regexec(&rx, o->aliases[i].alias, 0, NULL, 0) == 0)
+                copy_str(list->found[list->nfound++].name, o->aliases[i].alias);
+        regfree(&rx);
+        *count = list->nfound;
+        status = next_found(list, desc);
+        if (status == VI_SUCCESS)
+            *vi = h;
+        else
+            viCloseLocked(h);
+    }
+    pthread_mutex_unlock(&g_mx);
+    return status;
+}
+
+int viFindNext(int vi, char *desc) EXPORT(130);
+int viFindNext(int vi, char *desc)
+{
+    pthread_mutex_lock(&g_mx);
+    obj_t *list = get_obj(vi, K_FIND);
+    int status = list ? next_found(list, desc) : VI_ERROR_INV_OBJECT;
+    pthread_mutex_unlock(&g_mx);
+    return status;
+}
+
+int viOpen(int rm, const char *name, int mode, int timeout, int *vi) EXPORT(131);
+int viOpen(int rm, const char *name, int mode, int timeout, int *vi)
+{
+    parsed_t p;
+    int status = VI_SUCCESS;
+    (void)mode;
+    (void)timeout;
+    *vi = 0;
+    pthread_mutex_lock(&g_mx);
+    obj_t *o = get_obj(rm, K_RM);
+    if (!o)
+        status = VI_ERROR_INV_OBJECT;
+    else if (!parse_name(o, name, &p))
+        status = VI_ERROR_INV_RSRC_NAME;
+    else if (find_rsrc(o, p.exp) < 0)
+        status = VI_ERROR_RSRC_NFOUND;
+    else {
+        int h = new_obj(K_SESSION);
+        obj_t *s = g_objs[h];
+        char inst[16];
+        s->instr = get_instr(p.exp);
+        snprintf(inst, sizeof inst, "%s%d", p.prefix, p.num);
+        set_str(s, ATTR_RSRC_CLASS, p.cls);
+        set_str(s, ATTR_RSRC_NAME, p.exp);
+        set_num(s, ATTR_INTF_TYPE, p.type);
+        set_num(s, ATTR_INTF_NUM, p.num);
+        set_str(s, ATTR_INTF_INST_NAME, inst);
+        set_num(s, ATTR_TMO_VALUE, 2000);
+        set_num(s, ATTR_TERMCHAR, 10);
+        set_num(s, ATTR_TERMCHAR_EN, 0);
+        set_num(s, ATTR_SEND_END_EN, 1);
+        if (p.type == INTF_TCPIP) {
+            set_str(s, ATTR_TCPIP_ADDR, p.host);
+            set_str(s, ATTR_TCPIP_HOSTNAME, p.host);
+            if (!strcmp(p.cls, "SOCKET"))
+                set_num(s, ATTR_TCPIP_PORT, p.port);
+            else if (!strcmp(p.prefix, "TCPIP")) {
+                set_str(s, ATTR_TCPIP_DEVICE_NAME, p.dev);
+                set_num(s, ATTR_TCPIP_IS_HISLIP, !strncasecmp(p.dev, "hislip", 6));
+            }
+        } else if (p.type == 1 && !strcmp(p.cls, "INSTR")) {
+            set_num(s, ATTR_GPIB_PRIMARY_ADDR, p.prim);
+            set_num(s, ATTR_GPIB_SECONDARY_ADDR, p.sec);
+        } else if (p.type == 7 || p.type == INTF_RSNRP) {
+            set_num(s, ATTR_MANF_ID, p.manf);
+            set_num(s, ATTR_MODEL_CODE, p.model);
+            set_str(s, ATTR_USB_SERIAL_NUM, p.serial);
+            if (p.type == 7)
+                set_num(s, ATTR_USB_INTFC_NUM, p.intf);
+        } else if (p.type == 4) {
+            set_num(s, ATTR_ASRL_BAUD, 9600);
+            set_num(s, ATTR_ASRL_DATA_BITS, 8);
+            set_num(s, ATTR_ASRL_PARITY, 0);
+            set_num(s, ATTR_ASRL_STOP_BITS, 10);
+            set_num(s, ATTR_ASRL_FLOW_CNTRL, 0);
+        }
+        *vi = h;
+    }
+    pthread_mutex_unlock(&g_mx);
+    return status;
+}
+
+/* Queues the bytes on the instrument as one message that ends with END. */
+int viWrite(int vi, const unsigned char *buf, int count, int *ret) EXPORT(257);
+int viWrite(int vi, const unsigned char *buf, int count, int *ret)
+{
+    pthread_mutex_lock(&g_mx);
+    obj_t *s = get_obj(vi, K_SESSION);
+    *ret = 0;
+    if (s && count > 0) {
+        msg_t *m = malloc(sizeof *m + (size_t)count);
+        m->next = NULL;
+        m->len = (size_t)count;
+        m->pos = 0;
+        memcpy(m->data, buf, (size_t)count);
+        if (s->instr->tail)
+            s->instr->tail->next = m;
+        else
+            s->instr->head = m;
+        s->instr->tail = m;
+        *ret = count;
+        pthread_cond_broadcast(&g_cv);
+    }
+    pthread_mutex_unlock(&g_mx);
+    return s ? VI_SUCCESS : VI_ERROR_INV_OBJECT;
+}
+
+/* Reads what the instrument has to say, waiting up to the session's timeout for it. */
+int viRead(int vi, unsigned char *buf, int count, int *ret) EXPORT(256);
+int viRead(int vi, unsigned char *buf, int count, int *ret)
+{
+    struct timespec ts;
+    int status = VI_SUCCESS_MAX_CNT, n = 0;
+    pthread_mutex_lock(&g_mx);
+    obj_t *s = get_obj(vi, K_SESSION);
+    *ret = 0;
+    if (!s) {
+        pthread_mutex_unlock(&g_mx);
+        return VI_ERROR_INV_OBJECT;
+    }
+    struct timespec *deadline = deadline_after(get_num(s, ATTR_TMO_VALUE), &ts);
+    while (!s->instr->head) {
+        int woken = wait_until(deadline);
+        if (!get_obj(vi, K_SESSION) || (!woken && !s->instr->head)) {
+            pthread_mutex_unlock(&g_mx);
+            return get_obj(vi, K_SESSION) ? VI_ERROR_TMO : VI_ERROR_INV_OBJECT;
+        }
+    }
+    msg_t *m = s->instr->head;
+    int term_en = get_num(s, ATTR_TERMCHAR_EN), term = get_num(s, ATTR_TERMCHAR) & 0xFF;
+    while (n < count && m->pos < m->len) {
+        unsigned char b = m->data[m->pos++];
+        buf[n++] = b;
+        if (term_en && b == term) {
+            status = VI_SUCCESS_TERM_CHAR;
+            break;
+        }
+    }
+    if (m->pos == m->len) {
+        s->instr->head = m->next;
+        if (!m->next)
+            s->instr->tail = NULL;
+        free(m);
+        if (status != VI_SUCCESS_TERM_CHAR)
+            status = VI_SUCCESS;
+    }
+    if (n < count)
+        buf[n] = 0;
+    *ret = n;
+    pthread_mutex_unlock(&g_mx);
+    return status;
+}
+
+int viInstallHandler(int vi, int type, void *handler, int user) EXPORT(139);
+int viInstallHandler(int vi, int type, void *handler, int user)
+{
+    (void)type, (void)handler, (void)user;
+    pthread_mutex_lock(&g_mx);
+    obj_t *s = get_obj(vi, K_SESSION);
+    pthread_mutex_unlock(&g_mx);
+    return s ? VI_SUCCESS : VI_ERROR_INV_OBJECT;
+}
+
+int viEnableEvent(int vi, int type, short mech, int context) EXPORT(135);
+int viEnableEvent(int vi, int type, short mech, int context)
+{
+    (void)type, (void)mech, (void)context;
+    pthread_mutex_lock(&g_mx);
+    obj_t *s = get_obj(vi, K_SESSION);
+    pthread_mutex_unlock(&g_mx);
+    return s ? VI_SUCCESS : VI_ERROR_INV_OBJECT;
+}
