@@ -17,6 +17,9 @@
 #define EXPORT(ord) __asm__("\"#" #ord "\"")
 
 #define VI_SUCCESS 0
+#define VI_SUCCESS_EVENT_EN 0x3FFF0002
+#define VI_SUCCESS_EVENT_DIS 0x3FFF0003
+#define VI_SUCCESS_QUEUE_NEMPTY 0x3FFF0080
 #define VI_SUCCESS_TERM_CHAR 0x3FFF0005
 #define VI_SUCCESS_MAX_CNT 0x3FFF0006
 #define VI_ERR(code) ((int)(0xBFFF0000u | (code)))
@@ -26,10 +29,18 @@
 #define VI_ERROR_INV_RSRC_NAME VI_ERR(0x12)
 #define VI_ERROR_TMO VI_ERR(0x15)
 #define VI_ERROR_NSUP_ATTR VI_ERR(0x1D)
+#define VI_ERROR_INV_EVENT VI_ERR(0x26)
+#define VI_ERROR_INV_MECH VI_ERR(0x27)
+#define VI_ERROR_HNDLR_NINSTALLED VI_ERR(0x28)
+#define VI_ERROR_INV_HNDLR_REF VI_ERR(0x29)
+#define VI_ERROR_INV_JOB_ID VI_ERR(0x1C)
+#define VI_ERROR_NENABLED VI_ERR(0x2F)
+#define VI_ERROR_ABORT VI_ERR(0x30)
 
 #define ATTR_RSRC_CLASS 0xBFFF0001u
 #define ATTR_RSRC_NAME 0xBFFF0002u
 #define ATTR_RSRC_IMPL_VERSION 0x3FFF0003u
+#define ATTR_MAX_QUEUE_LENGTH 0x3FFF0005u
 #define ATTR_SEND_END_EN 0x3FFF0016u
 #define ATTR_TERMCHAR 0x3FFF0018u
 #define ATTR_TMO_VALUE 0x3FFF001Au
@@ -58,11 +69,30 @@
 #define ATTR_FIND_TIMEOUT 0x0FAF0001u
 #define ATTR_FIND_MODE 0x0FAF0002u
 #define ATTR_LXI_FIRST 0x8FAF0003u
+#define ATTR_JOB_ID 0x3FFF4006u
+#define ATTR_EVENT_TYPE 0x3FFF4010u
+#define ATTR_STATUS 0x3FFF4025u
+#define ATTR_RET_COUNT 0x3FFF4026u
+
+#define EVENT_IO_COMPLETION 0x3FFF2009
+#define EVENT_SERVICE_REQ 0x3FFF200B
+#define ALL_ENABLED_EVENTS 0x3FFF7FFF
+#define VI_QUEUE 1
+#define VI_HNDLR 2
 
 #define INTF_TCPIP 6
 #define INTF_RSNRP 0x8100
 #define STR_MAX 256
 #define LXI_COUNT 6
+
+/* The event types a session can enable, by index. */
+static const uint32_t g_event_types[] = {
+    0x3FFF2009, 0xBFFF200A, 0x3FFF200B, 0x3FFF200D, 0xBFFF200E, 0x3FFF2012, 0x3FFF2013,
+    0x3FFF2014, 0x3FFF201D, 0x3FFF201E, 0x3FFF2020, 0xBFFF2021, 0x3FFF2036, 0x3FFF2037,
+};
+#define NEVENTS ((int)(sizeof g_event_types / sizeof g_event_types[0]))
+
+typedef int (*handler_fn)(int vi, int type, int context, int user);
 
 enum kind { K_NONE, K_RM, K_SESSION, K_FIND, K_EVENT };
 
@@ -109,9 +139,32 @@ typedef struct {
     /* find list: the matching entries, each with its LXI strings */
     rsrc_t *found;
     int nfound, next;
-    /* session */
+    /* session: its instrument, and per event type the enabled mechanisms and handler */
     instr_t *instr;
+    int mech[NEVENTS];
+    handler_fn handler[NEVENTS];
+    int user[NEVENTS];
+    int *queue; /* event contexts waiting for viWaitOnEvent, oldest first */
+    int nqueue;
 } obj_t;
+
+/* A handler call made once the library's lock is released. */
+typedef struct {
+    handler_fn fn;
+    int vi, type, context, user;
+} call_t;
+
+typedef struct {
+    call_t *v;
+    int n;
+} calls_t;
+
+/* An asynchronous read or write. */
+typedef struct job {
+    struct job *next;
+    int id, vi, is_read, count, aborted;
+    unsigned char *buf;
+} job_t;
 
 /* A parsed resource name. */
 typedef struct {
@@ -124,6 +177,8 @@ static pthread_cond_t g_cv = PTHREAD_COND_INITIALIZER;
 static obj_t **g_objs;
 static int g_nobjs = 1; /* handle 0 is never given out */
 static instr_t *g_instrs;
+static job_t *g_jobs;
+static int g_next_job = 1;
 
 static void copy_str(char *dst, const char *src)
 {
@@ -453,12 +508,16 @@ int viOpenDefaultRM(int *vi)
     return VI_SUCCESS;
 }
 
+static int viCloseLocked(int vi);
 static int viCloseLocked(int vi)
 {
     obj_t *o = get_obj(vi, 0);
     if (!o)
         return VI_ERROR_INV_OBJECT;
     g_objs[vi] = NULL;
+    for (int i = 0; i < o->nqueue; i++)
+        viCloseLocked(o->queue[i]);
+    free(o->queue);
     free(o->attrs);
     free(o->rsrcs);
     free(o->aliases);
@@ -643,6 +702,7 @@ int viOpen(int rm, const char *name, int mode, int timeout, int *vi)
         set_num(s, ATTR_TERMCHAR, 10);
         set_num(s, ATTR_TERMCHAR_EN, 0);
         set_num(s, ATTR_SEND_END_EN, 1);
+        set_num(s, ATTR_MAX_QUEUE_LENGTH, 50);
         if (p.type == INTF_TCPIP) {
             set_str(s, ATTR_TCPIP_ADDR, p.host);
             set_str(s, ATTR_TCPIP_HOSTNAME, p.host);
@@ -674,51 +734,102 @@ int viOpen(int rm, const char *name, int mode, int timeout, int *vi)
     return status;
 }
 
-/* Queues the bytes on the instrument as one message that ends with END. */
-int viWrite(int vi, const unsigned char *buf, int count, int *ret) EXPORT(257);
-int viWrite(int vi, const unsigned char *buf, int count, int *ret)
+static int event_index(int type)
 {
-    pthread_mutex_lock(&g_mx);
-    obj_t *s = get_obj(vi, K_SESSION);
-    *ret = 0;
-    if (s && count > 0) {
-        msg_t *m = malloc(sizeof *m + (size_t)count);
-        m->next = NULL;
-        m->len = (size_t)count;
-        m->pos = 0;
-        memcpy(m->data, buf, (size_t)count);
-        if (s->instr->tail)
-            s->instr->tail->next = m;
-        else
-            s->instr->head = m;
-        s->instr->tail = m;
-        *ret = count;
-        pthread_cond_broadcast(&g_cv);
-    }
-    pthread_mutex_unlock(&g_mx);
-    return s ? VI_SUCCESS : VI_ERROR_INV_OBJECT;
+    for (int i = 0; i < NEVENTS; i++)
+        if (g_event_types[i] == (uint32_t)type)
+            return i;
+    return -1;
 }
 
-/* Reads what the instrument has to say, waiting up to the session's timeout for it. */
-int viRead(int vi, unsigned char *buf, int count, int *ret) EXPORT(256);
-int viRead(int vi, unsigned char *buf, int count, int *ret)
+/* Raises an event on a session: queued, and/or a handler call for calls, as it has enabled them.
+ * The context's attributes are the event type and, for I/O completion, the job's outcome. */
+static void raise_event(int vi, int type, const int *job, calls_t *calls)
+{
+    obj_t *s = get_obj(vi, K_SESSION);
+    int e = event_index(type);
+    if (!s || e < 0)
+        return;
+    for (int mech = VI_QUEUE; mech <= VI_HNDLR; mech++) {
+        if (!(s->mech[e] & mech) || (mech == VI_QUEUE && s->nqueue >= get_num(s, ATTR_MAX_QUEUE_LENGTH)))
+            continue;
+        int h = new_obj(K_EVENT);
+        set_num(g_objs[h], ATTR_EVENT_TYPE, type);
+        if (job) {
+            set_num(g_objs[h], ATTR_JOB_ID, job[0]);
+            set_num(g_objs[h], ATTR_STATUS, job[1]);
+            set_num(g_objs[h], ATTR_RET_COUNT, job[2]);
+        }
+        if (mech == VI_QUEUE) {
+            s->queue = realloc(s->queue, sizeof(int) * (size_t)(s->nqueue + 1));
+            s->queue[s->nqueue++] = h;
+            continue;
+        }
+        calls->v = realloc(calls->v, sizeof(call_t) * (size_t)(calls->n + 1));
+        calls->v[calls->n++] = (call_t){ s->handler[e], vi, type, h, s->user[e] };
+    }
+    pthread_cond_broadcast(&g_cv);
+}
+
+/* Makes the handler calls raise_event collected, without the lock; then closes their contexts. */
+static void run_calls(calls_t *calls)
+{
+    for (int i = 0; i < calls->n; i++) {
+        calls->v[i].fn(calls->v[i].vi, calls->v[i].type, calls->v[i].context, calls->v[i].user);
+        pthread_mutex_lock(&g_mx);
+        viCloseLocked(calls->v[i].context);
+        pthread_mutex_unlock(&g_mx);
+    }
+    free(calls->v);
+}
+
+/* With the lock held: queues the bytes on the instrument as one message that ends with END, then
+ * the instrument asks every session open on it for service. */
+static int write_locked(int vi, const unsigned char *buf, int count, int *ret, calls_t *calls)
+{
+    obj_t *s = get_obj(vi, K_SESSION);
+    *ret = 0;
+    if (!s)
+        return VI_ERROR_INV_OBJECT;
+    if (count <= 0)
+        return VI_SUCCESS;
+    msg_t *m = malloc(sizeof *m + (size_t)count);
+    m->next = NULL;
+    m->len = (size_t)count;
+    m->pos = 0;
+    memcpy(m->data, buf, (size_t)count);
+    if (s->instr->tail)
+        s->instr->tail->next = m;
+    else
+        s->instr->head = m;
+    s->instr->tail = m;
+    *ret = count;
+    for (int h = 1; h < g_nobjs; h++)
+        if (get_obj(h, K_SESSION) && g_objs[h]->instr == s->instr)
+            raise_event(h, EVENT_SERVICE_REQ, NULL, calls);
+    pthread_cond_broadcast(&g_cv);
+    return VI_SUCCESS;
+}
+
+/* With the lock held: reads what the instrument has to say, waiting up to the session's timeout
+ * for it; *aborted set by viTerminate ends the wait. */
+static int read_locked(int vi, unsigned char *buf, int count, int *ret, const int *aborted)
 {
     struct timespec ts;
     int status = VI_SUCCESS_MAX_CNT, n = 0;
-    pthread_mutex_lock(&g_mx);
     obj_t *s = get_obj(vi, K_SESSION);
     *ret = 0;
-    if (!s) {
-        pthread_mutex_unlock(&g_mx);
+    if (!s)
         return VI_ERROR_INV_OBJECT;
-    }
     struct timespec *deadline = deadline_after(get_num(s, ATTR_TMO_VALUE), &ts);
     while (!s->instr->head) {
+        if (*aborted)
+            return VI_ERROR_ABORT;
         int woken = wait_until(deadline);
-        if (!get_obj(vi, K_SESSION) || (!woken && !s->instr->head)) {
-            pthread_mutex_unlock(&g_mx);
-            return get_obj(vi, K_SESSION) ? VI_ERROR_TMO : VI_ERROR_INV_OBJECT;
-        }
+        if (!get_obj(vi, K_SESSION))
+            return VI_ERROR_INV_OBJECT;
+        if (!woken && !s->instr->head && !*aborted)
+            return VI_ERROR_TMO;
     }
     msg_t *m = s->instr->head;
     int term_en = get_num(s, ATTR_TERMCHAR_EN), term = get_num(s, ATTR_TERMCHAR) & 0xFF;
@@ -741,26 +852,243 @@ int viRead(int vi, unsigned char *buf, int count, int *ret)
     if (n < count)
         buf[n] = 0;
     *ret = n;
+    return status;
+}
+
+int viWrite(int vi, const unsigned char *buf, int count, int *ret) EXPORT(257);
+int viWrite(int vi, const unsigned char *buf, int count, int *ret)
+{
+    calls_t calls = { NULL, 0 };
+    pthread_mutex_lock(&g_mx);
+    int status = write_locked(vi, buf, count, ret, &calls);
+    pthread_mutex_unlock(&g_mx);
+    run_calls(&calls);
+    return status;
+}
+
+int viRead(int vi, unsigned char *buf, int count, int *ret) EXPORT(256);
+int viRead(int vi, unsigned char *buf, int count, int *ret)
+{
+    static const int never = 0;
+    pthread_mutex_lock(&g_mx);
+    int status = read_locked(vi, buf, count, ret, &never);
     pthread_mutex_unlock(&g_mx);
     return status;
 }
 
-int viInstallHandler(int vi, int type, void *handler, int user) EXPORT(139);
-int viInstallHandler(int vi, int type, void *handler, int user)
+/* The thread of an asynchronous job: does the I/O, then raises I/O completion. */
+static void *run_job(void *arg)
 {
-    (void)type, (void)handler, (void)user;
+    job_t *job = arg;
+    calls_t calls = { NULL, 0 };
+    int result[3] = { job->id, 0, 0 };
     pthread_mutex_lock(&g_mx);
-    obj_t *s = get_obj(vi, K_SESSION);
+    if (job->is_read)
+        result[1] = read_locked(job->vi, job->buf, job->count, &result[2], &job->aborted);
+    else
+        result[1] = job->aborted ? VI_ERROR_ABORT : write_locked(job->vi, job->buf, job->count, &result[2], &calls);
+    for (job_t **j = &g_jobs; *j; j = &(*j)->next)
+        if (*j == job) {
+            *j = job->next;
+            break;
+        }
+    raise_event(job->vi, EVENT_IO_COMPLETION, result, &calls);
     pthread_mutex_unlock(&g_mx);
-    return s ? VI_SUCCESS : VI_ERROR_INV_OBJECT;
+    run_calls(&calls);
+    free(job);
+    return NULL;
+}
+
+static int start_job(int vi, unsigned char *buf, int count, int *job_id, int is_read)
+{
+    pthread_t thread;
+    pthread_mutex_lock(&g_mx);
+    if (!get_obj(vi, K_SESSION)) {
+        pthread_mutex_unlock(&g_mx);
+        return VI_ERROR_INV_OBJECT;
+    }
+    job_t *job = calloc(1, sizeof *job);
+    *job = (job_t){ g_jobs, g_next_job++, vi, is_read, count, 0, buf };
+    g_jobs = job;
+    *job_id = job->id;
+    pthread_create(&thread, NULL, run_job, job);
+    pthread_detach(thread);
+    pthread_mutex_unlock(&g_mx);
+    return VI_SUCCESS;
+}
+
+int viReadAsync(int vi, unsigned char *buf, int count, int *job_id) EXPORT(277);
+int viReadAsync(int vi, unsigned char *buf, int count, int *job_id)
+{
+    return start_job(vi, buf, count, job_id, 1);
+}
+
+int viWriteAsync(int vi, unsigned char *buf, int count, int *job_id) EXPORT(278);
+int viWriteAsync(int vi, unsigned char *buf, int count, int *job_id)
+{
+    return start_job(vi, buf, count, job_id, 0);
+}
+
+int viTerminate(int vi, short degree, int job_id) EXPORT(143);
+int viTerminate(int vi, short degree, int job_id)
+{
+    int status = VI_ERROR_INV_JOB_ID;
+    (void)degree;
+    pthread_mutex_lock(&g_mx);
+    if (!get_obj(vi, K_SESSION))
+        status = VI_ERROR_INV_OBJECT;
+    for (job_t *j = g_jobs; j && status == VI_ERROR_INV_JOB_ID; j = j->next)
+        if (j->id == job_id && j->vi == vi) {
+            j->aborted = 1;
+            status = VI_SUCCESS;
+        }
+    pthread_cond_broadcast(&g_cv);
+    pthread_mutex_unlock(&g_mx);
+    return status;
+}
+
+/* The session and the index of the event type, or the status that refuses them. */
+static int event_target(int vi, int type, obj_t **s, int *e)
+{
+    *s = get_obj(vi, K_SESSION);
+    *e = event_index(type);
+    if (!*s)
+        return VI_ERROR_INV_OBJECT;
+    return *e < 0 && type != ALL_ENABLED_EVENTS ? VI_ERROR_INV_EVENT : VI_SUCCESS;
+}
+
+int viInstallHandler(int vi, int type, handler_fn handler, int user) EXPORT(139);
+int viInstallHandler(int vi, int type, handler_fn handler, int user)
+{
+    obj_t *s;
+    int e;
+    pthread_mutex_lock(&g_mx);
+    int status = event_target(vi, type, &s, &e);
+    if (status == VI_SUCCESS && e < 0)
+        status = VI_ERROR_INV_EVENT;
+    if (status == VI_SUCCESS) {
+        s->handler[e] = handler;
+        s->user[e] = user;
+    }
+    pthread_mutex_unlock(&g_mx);
+    return status;
+}
+
+int viUninstallHandler(int vi, int type, handler_fn handler, int user) EXPORT(140);
+int viUninstallHandler(int vi, int type, handler_fn handler, int user)
+{
+    obj_t *s;
+    int e;
+    pthread_mutex_lock(&g_mx);
+    int status = event_target(vi, type, &s, &e);
+    if (status == VI_SUCCESS && (e < 0 || !s->handler[e] || s->handler[e] != handler || s->user[e] != user))
+        status = VI_ERROR_INV_HNDLR_REF;
+    if (status == VI_SUCCESS)
+        s->handler[e] = NULL;
+    pthread_mutex_unlock(&g_mx);
+    return status;
 }
 
 int viEnableEvent(int vi, int type, short mech, int context) EXPORT(135);
 int viEnableEvent(int vi, int type, short mech, int context)
 {
-    (void)type, (void)mech, (void)context;
+    obj_t *s;
+    int e;
+    (void)context;
     pthread_mutex_lock(&g_mx);
-    obj_t *s = get_obj(vi, K_SESSION);
+    int status = event_target(vi, type, &s, &e);
+    if (status == VI_SUCCESS && e < 0)
+        status = VI_ERROR_INV_EVENT;
+    else if (status == VI_SUCCESS && (mech != VI_QUEUE && mech != VI_HNDLR))
+        status = VI_ERROR_INV_MECH;
+    else if (status == VI_SUCCESS && mech == VI_HNDLR && !s->handler[e])
+        status = VI_ERROR_HNDLR_NINSTALLED;
+    else if (status == VI_SUCCESS && (s->mech[e] & mech))
+        status = VI_SUCCESS_EVENT_EN;
+    else if (status == VI_SUCCESS)
+        s->mech[e] |= mech;
     pthread_mutex_unlock(&g_mx);
-    return s ? VI_SUCCESS : VI_ERROR_INV_OBJECT;
+    return status;
+}
+
+int viDisableEvent(int vi, int type, short mech) EXPORT(136);
+int viDisableEvent(int vi, int type, short mech)
+{
+    obj_t *s;
+    int e;
+    pthread_mutex_lock(&g_mx);
+    int status = event_target(vi, type, &s, &e);
+    if (status == VI_SUCCESS) {
+        status = VI_SUCCESS_EVENT_DIS;
+        for (int i = 0; i < NEVENTS; i++)
+            if ((e < 0 || i == e) && (s->mech[i] & mech)) {
+                s->mech[i] &= ~mech;
+                status = VI_SUCCESS;
+            }
+    }
+    pthread_mutex_unlock(&g_mx);
+    return status;
+}
+
+/* Takes the oldest queued context of the type (any, for e < 0) off the session's queue; 0 if none. */
+static int take_queued(obj_t *s, int e)
+{
+    for (int i = 0; i < s->nqueue; i++) {
+        int h = s->queue[i];
+        if (e < 0 || get_num(g_objs[h], ATTR_EVENT_TYPE) == (int)g_event_types[e]) {
+            memmove(&s->queue[i], &s->queue[i + 1], sizeof(int) * (size_t)(s->nqueue - i - 1));
+            s->nqueue--;
+            return h;
+        }
+    }
+    return 0;
+}
+
+int viDiscardEvents(int vi, int type, short mech) EXPORT(137);
+int viDiscardEvents(int vi, int type, short mech)
+{
+    obj_t *s;
+    int e, h;
+    pthread_mutex_lock(&g_mx);
+    int status = event_target(vi, type, &s, &e);
+    if (status == VI_SUCCESS && (mech & VI_QUEUE))
+        while ((h = take_queued(s, e)))
+            viCloseLocked(h);
+    pthread_mutex_unlock(&g_mx);
+    return status;
+}
+
+/* Waits for a queued event; closes its context when the caller gives no place for it. */
+int viWaitOnEvent(int vi, int type, int timeout, int *out_type, int *context) EXPORT(138);
+int viWaitOnEvent(int vi, int type, int timeout, int *out_type, int *context)
+{
+    struct timespec ts, *deadline = deadline_after(timeout, &ts);
+    obj_t *s;
+    int e, h = 0, enabled = 0;
+    pthread_mutex_lock(&g_mx);
+    int status = event_target(vi, type, &s, &e);
+    for (int i = 0; status == VI_SUCCESS && i < NEVENTS; i++)
+        enabled |= (e < 0 || i == e) && (s->mech[i] & VI_QUEUE);
+    if (status == VI_SUCCESS && !enabled)
+        status = VI_ERROR_NENABLED;
+    while (status == VI_SUCCESS && !(h = take_queued(s, e))) {
+        int woken = wait_until(deadline);
+        if (!get_obj(vi, K_SESSION))
+            status = VI_ERROR_INV_OBJECT;
+        else if (!woken && !(h = take_queued(s, e)))
+            status = VI_ERROR_TMO;
+        if (h)
+            break;
+    }
+    if (h) {
+        if (out_type)
+            *out_type = get_num(g_objs[h], ATTR_EVENT_TYPE);
+        if (context)
+            *context = h;
+        else
+            viCloseLocked(h);
+        status = s->nqueue ? VI_SUCCESS_QUEUE_NEMPTY : VI_SUCCESS;
+    }
+    pthread_mutex_unlock(&g_mx);
+    return status;
 }
