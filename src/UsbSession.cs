@@ -26,21 +26,21 @@ namespace VelreFen.Visa
         public UsbSession(string resourceName, AccessModes mode, int timeoutMilliseconds, bool checkResourceType)
 			: base(resourceName, mode, timeoutMilliseconds)
 		{
-			CheckResourceType(resourceName, checkResourceType, HardwareInterfaceType.Tcpip);
+			CheckResourceType(resourceName, checkResourceType, HardwareInterfaceType.Usb);
         }
 
 
         public UsbSession(string resourceName, AccessModes mode, int timeoutMilliseconds)
 			: base(resourceName, mode, timeoutMilliseconds)
         {
-			CheckResourceType(resourceName, false, HardwareInterfaceType.Tcpip);
+			CheckResourceType(resourceName, false, HardwareInterfaceType.Usb);
         }
 
 
         public UsbSession(string resourceName)
             : base(resourceName, AccessModes.None, 3000)
         {
-            CheckResourceType(resourceName, false, HardwareInterfaceType.Tcpip);
+            CheckResourceType(resourceName, false, HardwareInterfaceType.Usb);
         }
 
         /// <summary>

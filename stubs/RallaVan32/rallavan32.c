@@ -20,10 +20,14 @@
 #define VI_SUCCESS_EVENT_EN 0x3FFF0002
 #define VI_SUCCESS_EVENT_DIS 0x3FFF0003
 #define VI_SUCCESS_QUEUE_NEMPTY 0x3FFF0080
+#define VI_SUCCESS_NESTED_SHARED 0x3FFF0099
+#define VI_SUCCESS_NESTED_EXCLUSIVE 0x3FFF009A
+#define VI_WARN_NSUP_BUF 0x3FFF0088
 #define VI_SUCCESS_TERM_CHAR 0x3FFF0005
 #define VI_SUCCESS_MAX_CNT 0x3FFF0006
 #define VI_ERR(code) ((int)(0xBFFF0000u | (code)))
 #define VI_ERROR_INV_OBJECT VI_ERR(0x0E)
+#define VI_ERROR_RSRC_LOCKED VI_ERR(0x0F)
 #define VI_ERROR_INV_EXPR VI_ERR(0x10)
 #define VI_ERROR_RSRC_NFOUND VI_ERR(0x11)
 #define VI_ERROR_INV_RSRC_NAME VI_ERR(0x12)
@@ -36,10 +40,16 @@
 #define VI_ERROR_INV_JOB_ID VI_ERR(0x1C)
 #define VI_ERROR_NENABLED VI_ERR(0x2F)
 #define VI_ERROR_ABORT VI_ERR(0x30)
+#define VI_ERROR_INV_LOCK_TYPE VI_ERR(0x20)
+#define VI_ERROR_INV_MASK VI_ERR(0x3D)
+#define VI_ERROR_NSUP_OPER VI_ERR(0x67)
+#define VI_ERROR_INV_MODE VI_ERR(0x91)
+#define VI_ERROR_SESN_NLOCKED VI_ERR(0x9C)
 
 #define ATTR_RSRC_CLASS 0xBFFF0001u
 #define ATTR_RSRC_NAME 0xBFFF0002u
 #define ATTR_RSRC_IMPL_VERSION 0x3FFF0003u
+#define ATTR_RSRC_LOCK_STATE 0x3FFF0004u
 #define ATTR_MAX_QUEUE_LENGTH 0x3FFF0005u
 #define ATTR_SEND_END_EN 0x3FFF0016u
 #define ATTR_TERMCHAR 0x3FFF0018u
@@ -59,6 +69,7 @@
 #define ATTR_RSRC_MANF_NAME 0xBFFF0174u
 #define ATTR_RSRC_MANF_ID 0x3FFF0175u
 #define ATTR_INTF_NUM 0x3FFF0176u
+#define ATTR_GPIB_REN_STATE 0x3FFF0181u
 #define ATTR_TCPIP_ADDR 0xBFFF0195u
 #define ATTR_TCPIP_HOSTNAME 0xBFFF0196u
 #define ATTR_TCPIP_PORT 0x3FFF0197u
@@ -79,6 +90,8 @@
 #define ALL_ENABLED_EVENTS 0x3FFF7FFF
 #define VI_QUEUE 1
 #define VI_HNDLR 2
+#define VI_EXCLUSIVE_LOCK 1
+#define VI_SHARED_LOCK 2
 
 #define INTF_TCPIP 6
 #define INTF_RSNRP 0x8100
@@ -120,11 +133,15 @@ typedef struct msg {
     unsigned char data[];
 } msg_t;
 
-/* The echo instrument behind a resource, shared by every session opened on it. */
+/* The echo instrument behind a resource, shared by every session opened on it, with the locks
+ * held on the resource and the data of the last USB control-out transfer. */
 typedef struct instr {
     struct instr *next;
     char name[STR_MAX];
     msg_t *head, *tail;
+    char shared_key[STR_MAX];
+    unsigned char control[0x10000];
+    int control_len;
 } instr_t;
 
 typedef struct {
@@ -146,6 +163,7 @@ typedef struct {
     int user[NEVENTS];
     int *queue; /* event contexts waiting for viWaitOnEvent, oldest first */
     int nqueue;
+    int locks[3]; /* how often the session holds the exclusive [1] and shared [2] lock */
 } obj_t;
 
 /* A handler call made once the library's lock is released. */
@@ -179,6 +197,7 @@ static int g_nobjs = 1; /* handle 0 is never given out */
 static instr_t *g_instrs;
 static job_t *g_jobs;
 static int g_next_job = 1;
+static int g_next_key = 1;
 
 static void copy_str(char *dst, const char *src)
 {
@@ -464,6 +483,36 @@ static instr_t *get_instr(const char *name)
     return in;
 }
 
+static void drop_messages(instr_t *in)
+{
+    while (in->head) {
+        msg_t *m = in->head;
+        in->head = m->next;
+        free(m);
+    }
+    in->tail = NULL;
+}
+
+/* Whether another session's lock on s's resource keeps s from taking a lock of the type with the
+ * key; for type 0, from reading and writing, which only an exclusive lock prevents. */
+static int locked_by_other(obj_t *s, int type, const char *key)
+{
+    for (int h = 1; h < g_nobjs; h++) {
+        obj_t *o = get_obj(h, K_SESSION);
+        if (!o || o == s || o->instr != s->instr)
+            continue;
+        if (o->locks[VI_EXCLUSIVE_LOCK] || (o->locks[VI_SHARED_LOCK] && (type == VI_EXCLUSIVE_LOCK ||
+            (type == VI_SHARED_LOCK && (!key || strcmp(key, s->instr->shared_key))))))
+            return 1;
+    }
+    return 0;
+}
+
+static void update_lock_state(obj_t *s)
+{
+    set_num(s, ATTR_RSRC_LOCK_STATE, s->locks[VI_EXCLUSIVE_LOCK] ? VI_EXCLUSIVE_LOCK : s->locks[VI_SHARED_LOCK] ? VI_SHARED_LOCK : 0);
+}
+
 /* Waits on the library's condition until the deadline; 0 once it has passed. */
 static int wait_until(const struct timespec *deadline)
 {
@@ -515,6 +564,7 @@ static int viCloseLocked(int vi)
     if (!o)
         return VI_ERROR_INV_OBJECT;
     g_objs[vi] = NULL;
+    o->locks[VI_EXCLUSIVE_LOCK] = o->locks[VI_SHARED_LOCK] = 0;
     for (int i = 0; i < o->nqueue; i++)
         viCloseLocked(o->queue[i]);
     free(o->queue);
@@ -671,13 +721,13 @@ int viFindNext(int vi, char *desc)
     return status;
 }
 
+int viLock(int vi, int type, int timeout, const char *requested_key, char *access_key) EXPORT(144);
+
 int viOpen(int rm, const char *name, int mode, int timeout, int *vi) EXPORT(131);
 int viOpen(int rm, const char *name, int mode, int timeout, int *vi)
 {
     parsed_t p;
     int status = VI_SUCCESS;
-    (void)mode;
-    (void)timeout;
     *vi = 0;
     pthread_mutex_lock(&g_mx);
     obj_t *o = get_obj(rm, K_RM);
@@ -703,6 +753,7 @@ int viOpen(int rm, const char *name, int mode, int timeout, int *vi)
         set_num(s, ATTR_TERMCHAR_EN, 0);
         set_num(s, ATTR_SEND_END_EN, 1);
         set_num(s, ATTR_MAX_QUEUE_LENGTH, 50);
+        set_num(s, ATTR_RSRC_LOCK_STATE, 0);
         if (p.type == INTF_TCPIP) {
             set_str(s, ATTR_TCPIP_ADDR, p.host);
             set_str(s, ATTR_TCPIP_HOSTNAME, p.host);
@@ -731,6 +782,16 @@ int viOpen(int rm, const char *name, int mode, int timeout, int *vi)
         *vi = h;
     }
     pthread_mutex_unlock(&g_mx);
+    /* the exclusive and shared access modes take that lock at once */
+    if (*vi && (mode & (VI_EXCLUSIVE_LOCK | VI_SHARED_LOCK))) {
+        char key[STR_MAX];
+        status = viLock(*vi, mode & VI_EXCLUSIVE_LOCK ? VI_EXCLUSIVE_LOCK : VI_SHARED_LOCK, timeout, NULL, key);
+        if (status < 0) {
+            viClose(*vi);
+            *vi = 0;
+        } else
+            status = VI_SUCCESS;
+    }
     return status;
 }
 
@@ -791,6 +852,8 @@ static int write_locked(int vi, const unsigned char *buf, int count, int *ret, c
     *ret = 0;
     if (!s)
         return VI_ERROR_INV_OBJECT;
+    if (locked_by_other(s, 0, NULL))
+        return VI_ERROR_RSRC_LOCKED;
     if (count <= 0)
         return VI_SUCCESS;
     msg_t *m = malloc(sizeof *m + (size_t)count);
@@ -821,6 +884,8 @@ static int read_locked(int vi, unsigned char *buf, int count, int *ret, const in
     *ret = 0;
     if (!s)
         return VI_ERROR_INV_OBJECT;
+    if (locked_by_other(s, 0, NULL))
+        return VI_ERROR_RSRC_LOCKED;
     struct timespec *deadline = deadline_after(get_num(s, ATTR_TMO_VALUE), &ts);
     while (!s->instr->head) {
         if (*aborted)
@@ -947,14 +1012,15 @@ int viTerminate(int vi, short degree, int job_id)
     return status;
 }
 
-/* The session and the index of the event type, or the status that refuses them. */
-static int event_target(int vi, int type, obj_t **s, int *e)
+/* The session and the index of the event type (-1 for all, where all_ok allows it), or the
+ * status that refuses them. */
+static int event_target(int vi, int type, int all_ok, obj_t **s, int *e)
 {
     *s = get_obj(vi, K_SESSION);
     *e = event_index(type);
     if (!*s)
         return VI_ERROR_INV_OBJECT;
-    return *e < 0 && type != ALL_ENABLED_EVENTS ? VI_ERROR_INV_EVENT : VI_SUCCESS;
+    return *e < 0 && !(all_ok && type == ALL_ENABLED_EVENTS) ? VI_ERROR_INV_EVENT : VI_SUCCESS;
 }
 
 int viInstallHandler(int vi, int type, handler_fn handler, int user) EXPORT(139);
@@ -963,9 +1029,7 @@ int viInstallHandler(int vi, int type, handler_fn handler, int user)
     obj_t *s;
     int e;
     pthread_mutex_lock(&g_mx);
-    int status = event_target(vi, type, &s, &e);
-    if (status == VI_SUCCESS && e < 0)
-        status = VI_ERROR_INV_EVENT;
+    int status = event_target(vi, type, 0, &s, &e);
     if (status == VI_SUCCESS) {
         s->handler[e] = handler;
         s->user[e] = user;
@@ -980,8 +1044,8 @@ int viUninstallHandler(int vi, int type, handler_fn handler, int user)
     obj_t *s;
     int e;
     pthread_mutex_lock(&g_mx);
-    int status = event_target(vi, type, &s, &e);
-    if (status == VI_SUCCESS && (e < 0 || !s->handler[e] || s->handler[e] != handler || s->user[e] != user))
+    int status = event_target(vi, type, 0, &s, &e);
+    if (status == VI_SUCCESS && (!s->handler[e] || s->handler[e] != handler || s->user[e] != user))
         status = VI_ERROR_INV_HNDLR_REF;
     if (status == VI_SUCCESS)
         s->handler[e] = NULL;
@@ -996,10 +1060,8 @@ int viEnableEvent(int vi, int type, short mech, int context)
     int e;
     (void)context;
     pthread_mutex_lock(&g_mx);
-    int status = event_target(vi, type, &s, &e);
-    if (status == VI_SUCCESS && e < 0)
-        status = VI_ERROR_INV_EVENT;
-    else if (status == VI_SUCCESS && (mech != VI_QUEUE && mech != VI_HNDLR))
+    int status = event_target(vi, type, 0, &s, &e);
+    if (status == VI_SUCCESS && (mech != VI_QUEUE && mech != VI_HNDLR))
         status = VI_ERROR_INV_MECH;
     else if (status == VI_SUCCESS && mech == VI_HNDLR && !s->handler[e])
         status = VI_ERROR_HNDLR_NINSTALLED;
@@ -1017,7 +1079,7 @@ int viDisableEvent(int vi, int type, short mech)
     obj_t *s;
     int e;
     pthread_mutex_lock(&g_mx);
-    int status = event_target(vi, type, &s, &e);
+    int status = event_target(vi, type, 1, &s, &e);
     if (status == VI_SUCCESS) {
         status = VI_SUCCESS_EVENT_DIS;
         for (int i = 0; i < NEVENTS; i++)
@@ -1050,7 +1112,7 @@ int viDiscardEvents(int vi, int type, short mech)
     obj_t *s;
     int e, h;
     pthread_mutex_lock(&g_mx);
-    int status = event_target(vi, type, &s, &e);
+    int status = event_target(vi, type, 1, &s, &e);
     if (status == VI_SUCCESS && (mech & VI_QUEUE))
         while ((h = take_queued(s, e)))
             viCloseLocked(h);
@@ -1066,7 +1128,7 @@ int viWaitOnEvent(int vi, int type, int timeout, int *out_type, int *context)
     obj_t *s;
     int e, h = 0, enabled = 0;
     pthread_mutex_lock(&g_mx);
-    int status = event_target(vi, type, &s, &e);
+    int status = event_target(vi, type, 1, &s, &e);
     for (int i = 0; status == VI_SUCCESS && i < NEVENTS; i++)
         enabled |= (e < 0 || i == e) && (s->mech[i] & VI_QUEUE);
     if (status == VI_SUCCESS && !enabled)
@@ -1088,6 +1150,192 @@ int viWaitOnEvent(int vi, int type, int timeout, int *out_type, int *context)
         else
             viCloseLocked(h);
         status = s->nqueue ? VI_SUCCESS_QUEUE_NEMPTY : VI_SUCCESS;
+    }
+    pthread_mutex_unlock(&g_mx);
+    return status;
+}
+
+/* Locks the session's resource, waiting up to the timeout while another session's lock is in the way. */
+int viLock(int vi, int type, int timeout, const char *requested_key, char *access_key)
+{
+    struct timespec ts, *deadline = deadline_after(timeout, &ts);
+    int status = VI_SUCCESS;
+    pthread_mutex_lock(&g_mx);
+    obj_t *s = get_obj(vi, K_SESSION);
+    const char *key = requested_key && *requested_key ? requested_key : NULL;
+    if (!s)
+        status = VI_ERROR_INV_OBJECT;
+    else if (type != VI_EXCLUSIVE_LOCK && type != VI_SHARED_LOCK)
+        status = VI_ERROR_INV_LOCK_TYPE;
+    else if (type == VI_SHARED_LOCK && s->locks[VI_SHARED_LOCK])
+        key = s->instr->shared_key;
+    while (status == VI_SUCCESS && locked_by_other(s, type, key)) {
+        int woken = wait_until(deadline);
+        if (!get_obj(vi, K_SESSION))
+            status = VI_ERROR_INV_OBJECT;
+        else if (!woken && locked_by_other(s, type, key))
+            status = VI_ERROR_TMO;
+    }
+    if (status == VI_SUCCESS) {
+        if (s->locks[type])
+            status = type == VI_EXCLUSIVE_LOCK ? VI_SUCCESS_NESTED_EXCLUSIVE : VI_SUCCESS_NESTED_SHARED;
+        s->locks[type]++;
+        if (type == VI_SHARED_LOCK) {
+            if (!key)
+                snprintf(s->instr->shared_key, STR_MAX, "RallaVan32-key-%d", g_next_key++);
+            else if (key != s->instr->shared_key)
+                copy_str(s->instr->shared_key, key);
+            strcpy(access_key, s->instr->shared_key);
+        }
+        update_lock_state(s);
+    }
+    pthread_mutex_unlock(&g_mx);
+    return status;
+}
+
+/* Gives up one hold of the session's lock, the exclusive one first. */
+int viUnlock(int vi) EXPORT(145);
+int viUnlock(int vi)
+{
+    int status = VI_SUCCESS;
+    pthread_mutex_lock(&g_mx);
+    obj_t *s = get_obj(vi, K_SESSION);
+    if (!s)
+        status = VI_ERROR_INV_OBJECT;
+    else if (s->locks[VI_EXCLUSIVE_LOCK])
+        s->locks[VI_EXCLUSIVE_LOCK]--;
+    else if (s->locks[VI_SHARED_LOCK])
+        s->locks[VI_SHARED_LOCK]--;
+    else
+        status = VI_ERROR_SESN_NLOCKED;
+    if (s)
+        update_lock_state(s);
+    pthread_cond_broadcast(&g_cv);
+    pthread_mutex_unlock(&g_mx);
+    return status;
+}
+
+/* The instrument drops what it had to say. */
+int viClear(int vi) EXPORT(260);
+int viClear(int vi)
+{
+    pthread_mutex_lock(&g_mx);
+    obj_t *s = get_obj(vi, K_SESSION);
+    if (s)
+        drop_messages(s->instr);
+    pthread_mutex_unlock(&g_mx);
+    return s ? VI_SUCCESS : VI_ERROR_INV_OBJECT;
+}
+
+/* The echo instrument does nothing with a trigger. */
+int viAssertTrigger(int vi, short protocol) EXPORT(258);
+int viAssertTrigger(int vi, short protocol)
+{
+    (void)protocol;
+    pthread_mutex_lock(&g_mx);
+    obj_t *s = get_obj(vi, K_SESSION);
+    pthread_mutex_unlock(&g_mx);
+    return s ? VI_SUCCESS : VI_ERROR_INV_OBJECT;
+}
+
+/* Message available (bit 4) while the instrument has something to say. */
+int viReadSTB(int vi, uint16_t *stb) EXPORT(259);
+int viReadSTB(int vi, uint16_t *stb)
+{
+    pthread_mutex_lock(&g_mx);
+    obj_t *s = get_obj(vi, K_SESSION);
+    if (s)
+        *stb = s->instr->head ? 0x10 : 0;
+    pthread_mutex_unlock(&g_mx);
+    return s ? VI_SUCCESS : VI_ERROR_INV_OBJECT;
+}
+
+int viGpibControlREN(int vi, short mode) EXPORT(208);
+int viGpibControlREN(int vi, short mode)
+{
+    int status = VI_SUCCESS;
+    pthread_mutex_lock(&g_mx);
+    obj_t *s = get_obj(vi, K_SESSION);
+    if (!s)
+        status = VI_ERROR_INV_OBJECT;
+    else if (strcmp(find_attr(s, ATTR_RSRC_CLASS)->str, "INSTR"))
+        status = VI_ERROR_NSUP_OPER;
+    else if (mode < 0 || mode > 6)
+        status = VI_ERROR_INV_MODE;
+    else if (mode != 6)
+        set_num(s, ATTR_GPIB_REN_STATE, mode != 0 && mode != 2);
+    pthread_mutex_unlock(&g_mx);
+    return status;
+}
+
+/* The read and write buffers can be sized; the low-level I/O buffers can't. */
+int viSetBuf(int vi, short mask, int size) EXPORT(267);
+int viSetBuf(int vi, short mask, int size)
+{
+    (void)size;
+    pthread_mutex_lock(&g_mx);
+    obj_t *s = get_obj(vi, K_SESSION);
+    pthread_mutex_unlock(&g_mx);
+    if (!s)
+        return VI_ERROR_INV_OBJECT;
+    if (mask & ~(1 | 2 | 16 | 32))
+        return VI_ERROR_INV_MASK;
+    return mask & (16 | 32) ? VI_WARN_NSUP_BUF : VI_SUCCESS;
+}
+
+/* Flushing the read side drops what the instrument had to say; the write side holds nothing. */
+int viFlush(int vi, short mask) EXPORT(268);
+int viFlush(int vi, short mask)
+{
+    int status = VI_SUCCESS;
+    pthread_mutex_lock(&g_mx);
+    obj_t *s = get_obj(vi, K_SESSION);
+    if (!s)
+        status = VI_ERROR_INV_OBJECT;
+    else if (mask & ~0xFF)
+        status = VI_ERROR_INV_MASK;
+    else if (mask & (1 | 4 | 16 | 64))
+        drop_messages(s->instr);
+    pthread_mutex_unlock(&g_mx);
+    return status;
+}
+
+/* The USB session of vi, or NULL with the status that refuses it. */
+static obj_t *usb_session(int vi, int *status)
+{
+    obj_t *s = get_obj(vi, K_SESSION);
+    *status = !s ? VI_ERROR_INV_OBJECT : get_num(s, ATTR_INTF_TYPE) != 7 ? VI_ERROR_NSUP_OPER : VI_SUCCESS;
+    return *status == VI_SUCCESS ? s : NULL;
+}
+
+/* The control pipe is an echo too: control-in gives back the data of the last control-out. */
+int viUsbControlOut(int vi, short type, short request, short value, short index, short length, const unsigned char *buf) EXPORT(293);
+int viUsbControlOut(int vi, short type, short request, short value, short index, short length, const unsigned char *buf)
+{
+    int status;
+    (void)type, (void)request, (void)value, (void)index;
+    pthread_mutex_lock(&g_mx);
+    obj_t *s = usb_session(vi, &status);
+    if (s) {
+        s->instr->control_len = (uint16_t)length;
+        memcpy(s->instr->control, buf, (size_t)s->instr->control_len);
+    }
+    pthread_mutex_unlock(&g_mx);
+    return status;
+}
+
+int viUsbControlIn(int vi, short type, short request, short value, short index, short length, unsigned char *buf, short *ret) EXPORT(294);
+int viUsbControlIn(int vi, short type, short request, short value, short index, short length, unsigned char *buf, short *ret)
+{
+    int status;
+    (void)type, (void)request, (void)value, (void)index;
+    *ret = 0;
+    pthread_mutex_lock(&g_mx);
+    obj_t *s = usb_session(vi, &status);
+    if (s) {
+        int n = s->instr->control_len < (uint16_t)length ? s->instr->control_len : (uint16_t)length;
+        memcpy(buf, s->instr->control, (size_t)n);
+        *ret = (short)n;
     }
     pthread_mutex_unlock(&g_mx);
     return status;
