@@ -213,7 +213,7 @@ static obj_t *get_obj(int h, int kind)
 
 static int new_obj(int kind)
 {
-    if ((g_nobjs & (g_nobjs - 1)) == 0 || g_nobjs == 1)
+    if ((g_nobjs & (g_nobjs - 1)) == 0) /* the table doubles whenever it is full */
         g_objs = realloc(g_objs, sizeof(obj_t *) * (size_t)(g_nobjs * 2));
     g_objs[g_nobjs] = calloc(1, sizeof(obj_t));
     g_objs[g_nobjs]->kind = kind;
