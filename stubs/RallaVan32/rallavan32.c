@@ -54,12 +54,29 @@
 #define ATTR_SEND_END_EN 0x3FFF0016u
 #define ATTR_TERMCHAR 0x3FFF0018u
 #define ATTR_TMO_VALUE 0x3FFF001Au
+#define ATTR_GPIB_READDR_EN 0x3FFF001Bu
+#define ATTR_IO_PROT 0x3FFF001Cu
+#define ATTR_DMA_ALLOW_EN 0x3FFF001Eu
 #define ATTR_ASRL_BAUD 0x3FFF0021u
 #define ATTR_ASRL_DATA_BITS 0x3FFF0022u
 #define ATTR_ASRL_PARITY 0x3FFF0023u
 #define ATTR_ASRL_STOP_BITS 0x3FFF0024u
 #define ATTR_ASRL_FLOW_CNTRL 0x3FFF0025u
 #define ATTR_TERMCHAR_EN 0x3FFF0038u
+#define ATTR_MANF_NAME 0xBFFF0072u
+#define ATTR_MODEL_NAME 0xBFFF0077u
+#define ATTR_ASRL_AVAIL_NUM 0x3FFF00ACu
+#define ATTR_ASRL_CTS_STATE 0x3FFF00AEu
+#define ATTR_ASRL_DCD_STATE 0x3FFF00AFu
+#define ATTR_ASRL_DSR_STATE 0x3FFF00B1u
+#define ATTR_ASRL_DTR_STATE 0x3FFF00B2u
+#define ATTR_ASRL_END_IN 0x3FFF00B3u
+#define ATTR_ASRL_END_OUT 0x3FFF00B4u
+#define ATTR_ASRL_REPLACE_CHAR 0x3FFF00BEu
+#define ATTR_ASRL_RI_STATE 0x3FFF00BFu
+#define ATTR_ASRL_RTS_STATE 0x3FFF00C0u
+#define ATTR_ASRL_XON_CHAR 0x3FFF00C1u
+#define ATTR_ASRL_XOFF_CHAR 0x3FFF00C2u
 #define ATTR_MANF_ID 0x3FFF00D9u
 #define ATTR_MODEL_CODE 0x3FFF00DFu
 #define ATTR_INTF_INST_NAME 0xBFFF00E9u
@@ -70,13 +87,28 @@
 #define ATTR_RSRC_MANF_ID 0x3FFF0175u
 #define ATTR_INTF_NUM 0x3FFF0176u
 #define ATTR_GPIB_REN_STATE 0x3FFF0181u
+#define ATTR_GPIB_UNADDR_EN 0x3FFF0184u
 #define ATTR_TCPIP_ADDR 0xBFFF0195u
 #define ATTR_TCPIP_HOSTNAME 0xBFFF0196u
 #define ATTR_TCPIP_PORT 0x3FFF0197u
 #define ATTR_TCPIP_DEVICE_NAME 0xBFFF0199u
+#define ATTR_TCPIP_NODELAY 0x3FFF019Au
+#define ATTR_TCPIP_KEEPALIVE 0x3FFF019Bu
+#define ATTR_4882_COMPLIANT 0x3FFF019Fu
 #define ATTR_USB_SERIAL_NUM 0xBFFF01A0u
 #define ATTR_USB_INTFC_NUM 0x3FFF01A1u
+#define ATTR_USB_PROTOCOL 0x3FFF01A7u
+#define ATTR_USB_MAX_INTR_SIZE 0x3FFF01AFu
+#define ATTR_TLS_FIRST_STR 0xBFFF0270u /* issuer name; to 0xBFFF0276, the certificate */
+#define ATTR_TLS_IS_PERPETUAL 0x3FFF0273u
+#define ATTR_TLS_CERT_SIZE 0x3FFF0277u
+#define ATTR_HISLIP_OVERLAP_EN 0x3FFF0300u
+#define ATTR_HISLIP_VERSION 0x3FFF0301u
+#define ATTR_HISLIP_MAX_MESSAGE_KB 0x3FFF0302u
 #define ATTR_TCPIP_IS_HISLIP 0x3FFF0303u
+#define ATTR_HISLIP_ENCRYPTION_EN 0x3FFF0304u
+#define ATTR_RSIB_VERSION 0x3FFC0003u
+#define ATTR_RSNRP_VERSION 0x3FFC0004u
 #define ATTR_FIND_TIMEOUT 0x0FAF0001u
 #define ATTR_FIND_MODE 0x0FAF0002u
 #define ATTR_LXI_FIRST 0x8FAF0003u
@@ -97,6 +129,7 @@
 #define INTF_RSNRP 0x8100
 #define STR_MAX 256
 #define LXI_COUNT 6
+#define IMPL_VERSION 0x00500800 /* 5.8.0 */
 
 /* The event types a session can enable, by index. */
 static const uint32_t g_event_types[] = {
@@ -548,7 +581,7 @@ int viOpenDefaultRM(int *vi)
     obj_t *rm = g_objs[h];
     set_str(rm, ATTR_RSRC_MANF_NAME, "RallaVan32 VISA stand-in");
     set_num(rm, ATTR_RSRC_MANF_ID, 0x0FFF);
-    set_num(rm, ATTR_RSRC_IMPL_VERSION, 0x00500800);
+    set_num(rm, ATTR_RSRC_IMPL_VERSION, IMPL_VERSION);
     set_num(rm, ATTR_FIND_TIMEOUT, 1000);
     set_num(rm, ATTR_FIND_MODE, 1);
     load_resources(rm);
@@ -592,6 +625,12 @@ int viGetAttribute(int vi, uint32_t id, void *value)
     int status = VI_SUCCESS;
     pthread_mutex_lock(&g_mx);
     obj_t *o = get_obj(vi, 0);
+    if (o && o->kind == K_SESSION && id == ATTR_ASRL_AVAIL_NUM && get_num(o, ATTR_INTF_TYPE) == 4) {
+        int waiting = 0; /* counted each time it is asked for */
+        for (msg_t *m = o->instr->head; m; m = m->next)
+            waiting += (int)(m->len - m->pos);
+        set_num(o, id, waiting);
+    }
     attr_t *a = o ? find_attr(o, id) : NULL;
     if (!o)
         status = VI_ERROR_INV_OBJECT;
@@ -754,30 +793,74 @@ int viOpen(int rm, const char *name, int mode, int timeout, int *vi)
         set_num(s, ATTR_SEND_END_EN, 1);
         set_num(s, ATTR_MAX_QUEUE_LENGTH, 50);
         set_num(s, ATTR_RSRC_LOCK_STATE, 0);
+        set_num(s, ATTR_IO_PROT, 1);
         if (p.type == INTF_TCPIP) {
             set_str(s, ATTR_TCPIP_ADDR, p.host);
             set_str(s, ATTR_TCPIP_HOSTNAME, p.host);
-            if (!strcmp(p.cls, "SOCKET"))
-                set_num(s, ATTR_TCPIP_PORT, p.port);
-            else if (!strcmp(p.prefix, "TCPIP")) {
-                set_str(s, ATTR_TCPIP_DEVICE_NAME, p.dev);
-                set_num(s, ATTR_TCPIP_IS_HISLIP, !strncasecmp(p.dev, "hislip", 6));
+            if (!strcmp(p.prefix, "TCPIP")) {
+                /* TLS is never on: its strings are empty, the certificate has no size */
+                for (uint32_t id = ATTR_TLS_FIRST_STR; id <= ATTR_TLS_FIRST_STR + 6; id++)
+                    set_str(s, id, "");
+                set_num(s, ATTR_TLS_IS_PERPETUAL, 0);
+                set_num(s, ATTR_TLS_CERT_SIZE, 0);
+                set_num(s, ATTR_HISLIP_ENCRYPTION_EN, 0);
             }
+            if (!strcmp(p.cls, "SOCKET")) {
+                set_num(s, ATTR_TCPIP_PORT, p.port);
+                set_num(s, ATTR_TCPIP_NODELAY, 1);
+                set_num(s, ATTR_TCPIP_KEEPALIVE, 0);
+            } else if (!strcmp(p.prefix, "TCPIP")) {
+                int hislip = !strncasecmp(p.dev, "hislip", 6);
+                set_str(s, ATTR_TCPIP_DEVICE_NAME, p.dev);
+                set_num(s, ATTR_TCPIP_IS_HISLIP, hislip);
+                if (hislip) {
+                    set_num(s, ATTR_TCPIP_PORT, 4880);
+                    set_num(s, ATTR_HISLIP_OVERLAP_EN, 0);
+                    set_num(s, ATTR_HISLIP_VERSION, 0x00100000); /* 1.0 */
+                    set_num(s, ATTR_HISLIP_MAX_MESSAGE_KB, 1024);
+                }
+            } else
+                set_num(s, ATTR_RSIB_VERSION, IMPL_VERSION);
         } else if (p.type == 1 && !strcmp(p.cls, "INSTR")) {
             set_num(s, ATTR_GPIB_PRIMARY_ADDR, p.prim);
             set_num(s, ATTR_GPIB_SECONDARY_ADDR, p.sec);
+            set_num(s, ATTR_DMA_ALLOW_EN, 0);
+            set_num(s, ATTR_GPIB_READDR_EN, 1);
+            set_num(s, ATTR_GPIB_UNADDR_EN, 0);
+            set_num(s, ATTR_GPIB_REN_STATE, 0);
         } else if (p.type == 7 || p.type == INTF_RSNRP) {
+            rsrc_t *r = &o->rsrcs[find_rsrc(o, p.exp)];
             set_num(s, ATTR_MANF_ID, p.manf);
             set_num(s, ATTR_MODEL_CODE, p.model);
             set_str(s, ATTR_USB_SERIAL_NUM, p.serial);
-            if (p.type == 7)
+            set_str(s, ATTR_MANF_NAME, r->lxi[0]);
+            set_str(s, ATTR_MODEL_NAME, r->lxi[1]);
+            if (p.type == INTF_RSNRP)
+                set_num(s, ATTR_RSNRP_VERSION, IMPL_VERSION);
+            else {
                 set_num(s, ATTR_USB_INTFC_NUM, p.intf);
+                set_num(s, ATTR_USB_PROTOCOL, 1); /* USB488 */
+                set_num(s, ATTR_4882_COMPLIANT, 1);
+                set_num(s, ATTR_USB_MAX_INTR_SIZE, 0);
+            }
         } else if (p.type == 4) {
             set_num(s, ATTR_ASRL_BAUD, 9600);
             set_num(s, ATTR_ASRL_DATA_BITS, 8);
             set_num(s, ATTR_ASRL_PARITY, 0);
             set_num(s, ATTR_ASRL_STOP_BITS, 10);
             set_num(s, ATTR_ASRL_FLOW_CNTRL, 0);
+            set_num(s, ATTR_ASRL_DTR_STATE, 1);
+            set_num(s, ATTR_ASRL_RTS_STATE, 1);
+            /* the stand-in has no lines to sense */
+            set_num(s, ATTR_ASRL_CTS_STATE, -1);
+            set_num(s, ATTR_ASRL_DCD_STATE, -1);
+            set_num(s, ATTR_ASRL_DSR_STATE, -1);
+            set_num(s, ATTR_ASRL_RI_STATE, -1);
+            set_num(s, ATTR_ASRL_END_IN, 2);
+            set_num(s, ATTR_ASRL_END_OUT, 0);
+            set_num(s, ATTR_ASRL_REPLACE_CHAR, 0);
+            set_num(s, ATTR_ASRL_XON_CHAR, 0x11);
+            set_num(s, ATTR_ASRL_XOFF_CHAR, 0x13);
         }
         *vi = h;
     }

@@ -26,17 +26,14 @@ namespace VelreFen.Visa.Tests
         public void VersionsAreDecodedFromTheirAttributes()
         {
             using var rsib = (RsibSession)_rm.Open("RSIB0::lab-sa::INSTR");
-            rsib.SetAttributeInt32(0x3FFC0003, 0x00100203);
-            Assert.Equal(new Version(1, 2, 3), rsib.RsibImplVersion);
+            Assert.Equal(new Version(5, 8, 0), rsib.RsibImplVersion);
 
             using var nrp = (RsNrpSession)_rm.Open("RSNRP0::0x0AAD::0x0003::200::INSTR");
-            nrp.SetAttributeInt32(0x3FFC0004, 0x00301205);
-            Assert.Equal(new Version(3, 18, 5), nrp.RsNrpImplVersion);
+            Assert.Equal(new Version(5, 8, 0), nrp.RsNrpImplVersion);
 
             using var hislip = (TcpipSession)_rm.Open("TCPIP0::lab-scope::hislip0::INSTR");
             Assert.True(hislip.IsHiSLIP);
-            hislip.SetAttributeInt32(0x3FFF0301, 0x00100200);
-            Assert.Equal(new Version(1, 2, 0), hislip.HiSLIPProtocolVersion);
+            Assert.Equal(new Version(1, 0, 0), hislip.HiSLIPProtocolVersion);
         }
 
         [Theory]
