@@ -766,7 +766,7 @@ int viOpen(int rm, const char *name, int mode, int timeout, int *vi) EXPORT(131)
 int viOpen(int rm, const char *name, int mode, int timeout, int *vi)
 {
     parsed_t p;
-    int status = VI_SUCCESS;
+    int status = VI_SUCCESS, line;
     *vi = 0;
     pthread_mutex_lock(&g_mx);
     obj_t *o = get_obj(rm, K_RM);
@@ -774,7 +774,7 @@ int viOpen(int rm, const char *name, int mode, int timeout, int *vi)
         status = VI_ERROR_INV_OBJECT;
     else if (!parse_name(o, name, &p))
         status = VI_ERROR_INV_RSRC_NAME;
-    else if (find_rsrc(o, p.exp) < 0)
+    else if ((line = find_rsrc(o, p.exp)) < 0)
         status = VI_ERROR_RSRC_NFOUND;
     else {
         int h = new_obj(K_SESSION);
@@ -829,7 +829,7 @@ int viOpen(int rm, const char *name, int mode, int timeout, int *vi)
             set_num(s, ATTR_GPIB_UNADDR_EN, 0);
             set_num(s, ATTR_GPIB_REN_STATE, 0);
         } else if (p.type == 7 || p.type == INTF_RSNRP) {
-            rsrc_t *r = &o->rsrcs[find_rsrc(o, p.exp)];
+            rsrc_t *r = &o->rsrcs[line];
             set_num(s, ATTR_MANF_ID, p.manf);
             set_num(s, ATTR_MODEL_CODE, p.model);
             set_str(s, ATTR_USB_SERIAL_NUM, p.serial);
