@@ -99,7 +99,6 @@
 #define ATTR_USB_INTFC_NUM 0x3FFF01A1u
 #define ATTR_USB_PROTOCOL 0x3FFF01A7u
 #define ATTR_USB_MAX_INTR_SIZE 0x3FFF01AFu
-#define ATTR_TLS_FIRST_STR 0xBFFF0270u /* issuer name; to 0xBFFF0276, the certificate */
 #define ATTR_TLS_IS_PERPETUAL 0x3FFF0273u
 #define ATTR_TLS_CERT_SIZE 0x3FFF0277u
 #define ATTR_HISLIP_OVERLAP_EN 0x3FFF0300u
@@ -137,6 +136,10 @@ static const uint32_t g_event_types[] = {
     0x3FFF2014, 0x3FFF201D, 0x3FFF201E, 0x3FFF2020, 0xBFFF2021, 0x3FFF2036, 0x3FFF2037,
 };
 #define NEVENTS ((int)(sizeof g_event_types / sizeof g_event_types[0]))
+
+/* The TLS strings: certificate issuer, subject and expiration date, SASL mechanism, cipher suite
+ * and the certificate itself. */
+static const uint32_t g_tls_strings[] = { 0xBFFF0270, 0xBFFF0271, 0xBFFF0272, 0xBFFF0274, 0xBFFF0275, 0xBFFF0276 };
 
 typedef int (*handler_fn)(int vi, int type, int context, int user);
 
@@ -799,8 +802,8 @@ int viOpen(int rm, const char *name, int mode, int timeout, int *vi)
             set_str(s, ATTR_TCPIP_HOSTNAME, p.host);
             if (!strcmp(p.prefix, "TCPIP")) {
                 /* TLS is never on: its strings are empty, the certificate has no size */
-                for (uint32_t id = ATTR_TLS_FIRST_STR; id <= ATTR_TLS_FIRST_STR + 6; id++)
-                    set_str(s, id, "");
+                for (size_t i = 0; i < sizeof g_tls_strings / sizeof g_tls_strings[0]; i++)
+                    set_str(s, g_tls_strings[i], "");
                 set_num(s, ATTR_TLS_IS_PERPETUAL, 0);
                 set_num(s, ATTR_TLS_CERT_SIZE, 0);
                 set_num(s, ATTR_HISLIP_ENCRYPTION_EN, 0);
