@@ -98,7 +98,9 @@ namespace VelreFen.Visa.Tests
             Assert.Same(buffer, read.Buffer);
 
             Assert.True(bothDone.Wait(2000));
-            Assert.Equal(new[] { "w", "r" }, completed.Select(r => (string)r.AsyncState));
+            // Each callback runs on its job's thread after the job's wait handle is set, so the two
+            // may come in either order.
+            Assert.Equal(new[] { "r", "w" }, completed.Select(r => (string)r.AsyncState).Order());
         }
 
         [Fact]
