@@ -192,7 +192,9 @@ typedef struct {
     /* find list: the matching entries, each with its LXI strings */
     rsrc_t *found;
     int nfound, next;
-    /* session: its instrument, and per event type the enabled mechanisms and handler */
+    /* session: its resource manager, its instrument, and per event type the enabled mechanisms
+     * and handler */
+    int rm;
     instr_t *instr;
     int mech[NEVENTS];
     handler_fn handler[NEVENTS];
@@ -603,6 +605,9 @@ static int viCloseLocked(int vi)
     o->locks[VI_EXCLUSIVE_LOCK] = o->locks[VI_SHARED_LOCK] = 0;
     for (int i = 0; i < o->nqueue; i++)
         viCloseLocked(o->queue[i]);
+    for (int h = 1; o->kind == K_RM && h < g_nobjs; h++) /* with it, the sessions opened through it */
+        if (g_objs[h] && g_objs[h]->kind == K_SESSION && g_objs[h]->rm == vi)
+            viCloseLocked(h);
     free(o->queue);
     free(o->attrs);
     free(o->rsrcs);
@@ -783,6 +788,7 @@ int viOpen(int rm, const char *name, int mode, int timeout, int *vi)
         int h = new_obj(K_SESSION);
         obj_t *s = g_objs[h];
         char inst[16];
+        s->rm = rm;
         s->instr = get_instr(p.exp);
         snprintf(inst, sizeof inst, "%s%d", p.prefix, p.num);
         set_str(s, ATTR_RSRC_CLASS, p.cls);
