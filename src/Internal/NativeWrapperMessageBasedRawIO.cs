@@ -28,6 +28,7 @@ namespace VelreFen.Visa.Internal
 
         private readonly INativeVisaSession m_session;
         private GCHandle m_gchCallback;
+        private readonly NativeMethods.ViEventHandler m_callback;
 
         /// <summary>
         /// Native I/O-completion handler registered in the constructor. It runs on a driver thread,
@@ -128,12 +129,15 @@ namespace VelreFen.Visa.Internal
             ReadBufferSize = 4096;
             asyncResults = new Dictionary<int, NativeVisaAsyncResult>();
 
-            // Register the GC handle first so it ISN'T disposed before the callback is complete
+            // Keep the delegate first so it ISN'T collected before the callback is complete
             NativeMethods.ViEventHandler ch = new NativeMethods.ViEventHandler(this.IoCompletionCallback);
-            // The delegate is pinned in a GC handle so it stays reachable as long as native code
-            // may call it; if it were collected, the driver would call through a dangling function
-            // pointer. The finalizer frees it.
-            m_gchCallback = GCHandle.Alloc(ch);
+            // The delegate is kept in a field so it stays reachable as long as this object, which
+            // its session holds, and native code may call it; if it were collected, the driver
+            // would call through a dangling function pointer. The GC handle is weak, because a
+            // strong one would root this object and its session, so neither would be finalized
+            // and the native session never closed. The finalizer frees it.
+            m_callback = ch;
+            m_gchCallback = GCHandle.Alloc(ch, GCHandleType.Weak);
 
             int status;
             status = NativeMethods.viInstallHandler(m_session.Handle, ViEventType.ViEventIoCompletion,
@@ -644,6 +648,7 @@ namespace VelreFen.Visa.Internal
             int srcActualCount;
             int status = NativeMethods.viRead(m_session.Handle, buffer + (int)index, (int)count, out srcActualCount);
             actualCount = srcActualCount;
+            NativeErrorHandler.CheckAndThrow(status, m_session, "Operation: Read");
             readStatus = ConvertToReadStatus(status);
         }
 
@@ -795,6 +800,7 @@ namespace VelreFen.Visa.Internal
 
             int retCount;
             int status = NativeMethods.viWrite(m_session.Handle, buffer + (int)index, (int)count, out retCount);
+            NativeErrorHandler.CheckAndThrow(status, m_session, "Operation: Write");
         }
 
         public void Write(byte[] buffer, long index, long count)

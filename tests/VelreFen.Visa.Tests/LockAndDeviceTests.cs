@@ -43,6 +43,7 @@ namespace VelreFen.Visa.Tests
             Assert.Throws<IOTimeoutException>(() => other.LockResource(30));
             var e = Assert.Throws<NativeVisaException>(() => other.RawIO.Write("*RST\n"));
             Assert.Equal(unchecked((int)0xBFFF000F), e.ErrorCode);
+            Assert.Equal(e.ErrorCode, Assert.Throws<NativeVisaException>(() => WriteFromPointer(other, new byte[] { 42 })).ErrorCode);
 
             owner.UnlockResource();
             Assert.Equal(ResourceLockState.NoLock, owner.ResourceLockState);
@@ -56,6 +57,20 @@ namespace VelreFen.Visa.Tests
             _opened.Add(opened);
             Assert.Equal(ResourceLockState.ExclusiveLock, opened.ResourceLockState);
             Assert.Throws<IOTimeoutException>(() => _rm.Open(Gpib, AccessModes.SharedLock, 30));
+
+            // A session dropped without Dispose is closed by its finalizer, which ends its lock.
+            WeakReference wr = null;
+            new Action(() => wr = new WeakReference(_rm.Open(Socket, AccessModes.ExclusiveLock, 100)))();
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            Assert.False(wr.IsAlive);
+            _rm.Open(Socket, AccessModes.ExclusiveLock, 100).Dispose();
+        }
+
+        private static unsafe void WriteFromPointer(IMessageBasedSession session, byte[] data)
+        {
+            fixed (byte* p = data)
+                session.RawIO.Write(p, 0, data.Length);
         }
 
         [Fact]

@@ -73,6 +73,13 @@ namespace VelreFen.Visa.Tests
             var e = Assert.Throws<IOTimeoutException>(() => _session.RawIO.ReadString());
             Assert.Equal("Timeout occurred, timeout attribute is set to 50 milliseconds.\nOperation: ReadString.\n\nNative VISA error code: ERROR_TMO (-1073807339)", e.Message);
             Assert.Throws<IOTimeoutException>(() => _session.RawIO.Read());
+            Assert.Throws<IOTimeoutException>(() => ReadIntoPointer(new byte[8]));
+        }
+
+        private unsafe void ReadIntoPointer(byte[] buffer)
+        {
+            fixed (byte* p = buffer)
+                _session.RawIO.Read(p, 0, buffer.Length, out long _, out ReadStatus _);
         }
     }
 }
