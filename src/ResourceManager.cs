@@ -412,8 +412,9 @@ namespace VelreFen.Visa
             if (disposing)
             {
             }
-            // Close runs on both the explicit Dispose path and the finalizer path.
-            this._nativeRM.Close();
+            // Close runs on both the explicit Dispose path and the finalizer path. The native
+            // session is missing when the constructor threw.
+            this._nativeRM?.Close();
             // Unmanaged deallocation
         }
 

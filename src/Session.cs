@@ -139,8 +139,9 @@ namespace VelreFen.Visa
                 _handle = 0;
             }
             // The resource manager is owned by this session (created in the constructor), so it is
-            // closed here together with the session handle.
-            if (_parentRM.Handle != 0)
+            // closed here together with the session handle. It is missing when the constructor
+            // threw creating it.
+            if (_parentRM != null && _parentRM.Handle != 0)
             {
                 _parentRM.Close();
             }
