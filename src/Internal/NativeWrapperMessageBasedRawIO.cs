@@ -29,6 +29,9 @@ namespace VelreFen.Visa.Internal
         private readonly INativeVisaSession m_session;
         private GCHandle m_gchCallback;
         private readonly NativeMethods.ViEventHandler m_callback;
+        // The result a begin call is starting, set only while that call holds the lock around
+        // the native call.
+        private NativeVisaAsyncResult m_startingResult;
 
         /// <summary>
         /// Native I/O-completion handler registered in the constructor. It runs on a driver thread,
@@ -69,14 +72,16 @@ namespace VelreFen.Visa.Internal
                 {
                     // The job id is registered only after viReadAsync or viWriteAsync returns,
                     // while the begin call still holds this lock; taking the lock here makes the
-                    // callback wait until the entry exists, so a completion arriving before the
-                    // Add is not lost.
-                    if (!asyncResults.ContainsKey(jobId))
+                    // callback of another thread wait until the entry exists. A driver that
+                    // completes the job on the starting thread, inside the native call, enters
+                    // the lock again before the Add; that completion belongs to the result being
+                    // started.
+                    if (!asyncResults.ContainsKey(jobId) && m_startingResult == null)
                     {
                         throw new System.ArgumentException("jobId not found");
                     }
 
-                    result = asyncResults[jobId];
+                    result = asyncResults.ContainsKey(jobId) ? asyncResults[jobId] : m_startingResult;
                     // Removing the entry here means each job completes at most once; a later
                     // AbortAsyncOperation on the same result finds no entry and throws
                     // ArgumentException.
@@ -304,13 +309,18 @@ namespace VelreFen.Visa.Internal
 
                 var asyncResult = myAsyncResult;
 
+                m_startingResult = asyncResult;
                 status = NativeMethods.viReadAsync(m_session.Handle,
                     asyncResult.hBuffer.AddrOfPinnedObject() + Convert.ToInt32(index),
                     Convert.ToInt32(count),
                     out retCount);
+                m_startingResult = null;
                 NativeErrorHandler.CheckAndThrow(status, m_session, "viReadAsync");
 
-                asyncResult.Status = status;
+                // A job that already completed inside the native call keeps its own status and is
+                // not registered.
+                if (!asyncResult.IsCompleted)
+                    asyncResult.Status = status;
                 asyncResult.JobId = retCount;
                 if (status == ViSuccessSync)
                 {
@@ -318,7 +328,8 @@ namespace VelreFen.Visa.Internal
                 }
                 // The driver's returned job id is the dictionary key; Add throws if that id is
                 // already pending.
-                asyncResults.Add(retCount, asyncResult);
+                if (!asyncResult.IsCompleted)
+                    asyncResults.Add(retCount, asyncResult);
 
                 return asyncResult;
             }
@@ -440,19 +451,25 @@ namespace VelreFen.Visa.Internal
             // cannot overtake the Add.
             lock (asyncResults)
             {
+                m_startingResult = asyncResult;
                 status = NativeMethods.viWriteAsync(m_session.Handle,
                     asyncResult.hBuffer.AddrOfPinnedObject() + Convert.ToInt32(index),
                     Convert.ToInt32(count),
                     out retCount);
+                m_startingResult = null;
                 NativeErrorHandler.CheckAndThrow(status, m_session, "BeginWrite");
 
-                asyncResult.Status = status;
+                // A job that already completed inside the native call keeps its own status and is
+                // not registered.
+                if (!asyncResult.IsCompleted)
+                    asyncResult.Status = status;
                 asyncResult.JobId = retCount;
                 if (status == ViSuccessSync)
                 {
                     asyncResult.CompletedSynchronously = true;
                 }
-                asyncResults.Add(retCount, asyncResult);
+                if (!asyncResult.IsCompleted)
+                    asyncResults.Add(retCount, asyncResult);
             }
             return asyncResult;
         }
