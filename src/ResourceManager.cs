@@ -79,14 +79,20 @@ namespace VelreFen.Visa
             listOfResources.Capacity = numberOfLinesRead;
             listOfResources.Add(firstResource);
 
-            // This starts at 1 because the first match was already added above.
-            for (int i = 1; i < numberOfLinesRead; ++i)
+            try
             {
-                string resource = _nativeRM.FindNext(listHandle);
-                listOfResources.Add(resource);
+                // This starts at 1 because the first match was already added above.
+                for (int i = 1; i < numberOfLinesRead; ++i)
+                {
+                    string resource = _nativeRM.FindNext(listHandle);
+                    listOfResources.Add(resource);
+                }
             }
-
-            _nativeRM.CloseListHandle(listHandle);
+            finally
+            {
+                // The list handle is closed even when FindNext throws.
+                _nativeRM.CloseListHandle(listHandle);
+            }
 
             return listOfResources;
         }
@@ -126,31 +132,37 @@ namespace VelreFen.Visa
             // numberOfLines is only an upper bound. Entries skipped below leave the result
             // shorter.
             List<ResourceElement> elements=new List<ResourceElement>(numberOfLines);
-            // Entries containing "::::" are dropped, the first one and the rest alike, and are
-            // neither parsed nor queried for LXI data.
-            if (!resourceInfo.Contains(@"::::"))
+            try
             {
-                ParseResult basicInfo = Parse(resourceInfo);
-                // LXI attributes are read on the list handle right after the entry is fetched and
-                // before the next FindNext, which keeps each element paired with its own details.
-                LxiElement lxiInfo = this.GetLxiResource(listHandle);
-                elements.Add(new ResourceElement(basicInfo, lxiInfo));
-            }
-
-            // This starts at 1 because FindRsrc already returned the first entry.
-            for (int i = 1; i < numberOfLines; i++)
-            {
-                resourceInfo= _nativeRM.FindNext(listHandle);	
-                if (resourceInfo.Contains("::::"))
+                // Entries containing "::::" are dropped, the first one and the rest alike, and are
+                // neither parsed nor queried for LXI data.
+                if (!resourceInfo.Contains(@"::::"))
                 {
-                    continue;
+                    ParseResult basicInfo = Parse(resourceInfo);
+                    // LXI attributes are read on the list handle right after the entry is fetched and
+                    // before the next FindNext, which keeps each element paired with its own details.
+                    LxiElement lxiInfo = this.GetLxiResource(listHandle);
+                    elements.Add(new ResourceElement(basicInfo, lxiInfo));
                 }
-                ParseResult basicInfo = Parse(resourceInfo);
-                LxiElement lxiInfo = this.GetLxiResource(listHandle);
-                elements.Add(new ResourceElement(basicInfo, lxiInfo));
-            }
 
-            _nativeRM.CloseListHandle(listHandle);
+                // This starts at 1 because FindRsrc already returned the first entry.
+                for (int i = 1; i < numberOfLines; i++)
+                {
+                    resourceInfo= _nativeRM.FindNext(listHandle);	
+                    if (resourceInfo.Contains("::::"))
+                    {
+                        continue;
+                    }
+                    ParseResult basicInfo = Parse(resourceInfo);
+                    LxiElement lxiInfo = this.GetLxiResource(listHandle);
+                    elements.Add(new ResourceElement(basicInfo, lxiInfo));
+                }
+            }
+            finally
+            {
+                // The list handle is closed even when FindNext, Parse or the LXI query throws.
+                _nativeRM.CloseListHandle(listHandle);
+            }
             return elements;
         }
 
