@@ -298,9 +298,9 @@ namespace VelreFen.Visa
         /// <returns>Current attribute state</returns>
         public long GetAttributeInt64(int attribute)
         {
-            // Only a 32-bit read is made and the result is sign-extended. A native value of
-            // 0xFFFFFFFF comes back as -1, not 4294967295.
-            return GetAttributeInt32(attribute);
+            // Only a 32-bit read is made and the result is taken as unsigned. A native value of
+            // 0xFFFFFFFF comes back as 4294967295, not -1.
+            return (uint)GetAttributeInt32(attribute);
         }
         /// <summary>
         /// Retrieves the state of a session attribute.

@@ -89,7 +89,7 @@ namespace VelreFen.Visa
                 // 0x00100200 gives major 1, minor (0x0200 >> 8) = 2 and patch 0, so 1.2.0.
                 int v_major = (visaVersion & 0x0FFF0000) >> 20;
                 int v_minor = (visaVersion & 0xFFF0) >> 8;
-                int v_cviVisaPatchLevel = visaVersion & 0xF;
+                int v_cviVisaPatchLevel = visaVersion & 0xFF;
 
                 return new Version(v_major, v_minor, v_cviVisaPatchLevel);
             }

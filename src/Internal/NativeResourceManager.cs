@@ -121,10 +121,10 @@ namespace VelreFen.Visa.Internal
                 int visaVersion = this.GetAttributeInt32((NativeVisaAttribute)0x3FFF0003);
 
                 // Worked example: 0x00500800 gives major (0x00500000 >> 20) = 5, minor (0x0800 >>
-                // 8) = 8 and patch 0, so 5.8.0. Bits 16-19 and 4-7 fall outside every field.
+                // 8) = 8 and patch 0, so 5.8.0. Bits 16-19 fall outside every field.
                 int v_major = (visaVersion & 0x0FFF0000) >> 20;
                 int v_minor = (visaVersion & 0xFFF0) >> 8;
-                int v_cviVisaPatchLevel = visaVersion & 0xF;
+                int v_cviVisaPatchLevel = visaVersion & 0xFF;
 
                 return new Version(v_major, v_minor, v_cviVisaPatchLevel);
             }

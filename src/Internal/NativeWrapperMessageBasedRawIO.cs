@@ -501,9 +501,8 @@ namespace VelreFen.Visa.Internal
         public string EndReadString(IVisaAsyncResult result)
         {
             long byteCount = this.EndRead(result);
-            // ASCII decoding of the first byteCount bytes from the start of Buffer; Index is not
-            // applied here.
-            var resultString = System.Text.Encoding.ASCII.GetString(result.Buffer, 0, (int)byteCount);
+            // ASCII decoding of the byteCount bytes the read stored from Index on.
+            var resultString = System.Text.Encoding.ASCII.GetString(result.Buffer, (int)result.Index, (int)byteCount);
             return resultString;
         }
 
