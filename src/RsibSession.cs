@@ -56,12 +56,12 @@ namespace VelreFen.Visa
 
         public string Address
         {
-            get { return this.GetAttributeString(unchecked((NativeVisaAttribute)0xBFFF0195)); } // VI_ATTR_TCPIP_ADDR
+            get { return this.GetAttributeString(NativeVisaAttribute.TcpipAddress); }
         }
 
         public string HostName
         {
-            get { return this.GetAttributeString(unchecked((NativeVisaAttribute)0xBFFF0196)); } // VI_ATTR_TCPIP_HOSTNAME
+            get { return this.GetAttributeString(NativeVisaAttribute.TcpipHostname); }
         }
 
         public void SetRemoteState(bool remoteState)

@@ -27,7 +27,7 @@ namespace VelreFen.Visa
         /// <summary>
         /// Event type value accepted in addition to the defined event types.
         /// </summary>
-        private const int IOCompletionEventType = 0x3FFF2009;
+        private const int IOCompletionEventType = (int)ViEventType.ViEventIoCompletion;
         
         /// <summary>
         /// Denotes the session handle to a resource.

@@ -50,7 +50,7 @@ namespace VelreFen.Visa
 
         public string Address
         {
-            get { return this.GetAttributeString(unchecked((NativeVisaAttribute)0xBFFF0195)); } // VI_ATTR_TCPIP_ADDR
+            get { return this.GetAttributeString(NativeVisaAttribute.TcpipAddress); }
         }
 
         public string DeviceName
@@ -60,12 +60,12 @@ namespace VelreFen.Visa
 
         public string HostName
         {
-            get { return this.GetAttributeString(unchecked((NativeVisaAttribute)0xBFFF0196)); } // VI_ATTR_TCPIP_HOSTNAME
+            get { return this.GetAttributeString(NativeVisaAttribute.TcpipHostname); }
         }
 
         public Int16 Port
         {
-            get { return this.GetAttributeInt16((NativeVisaAttribute)0x3FFF0197); } // VI_ATTR_TCPIP_PORT
+            get { return this.GetAttributeInt16(NativeVisaAttribute.TcpipPort); }
         }
 
         public bool IsHiSLIP
@@ -159,7 +159,7 @@ namespace VelreFen.Visa
         {
             get
             {
-                var dateString = GetAttributeString(unchecked((NativeVisaAttribute)0xBFFF0272)); // NOTE: In UTC!
+                var dateString = GetAttributeString(NativeVisaAttribute.TcpipTlsServerCertificateExpirationDate); // NOTE: In UTC!
                 
                 // Convert date according to ISO 8601 (example: "20230630135540Z")
                 string[] dateFormats = {"yyyyMMddHHmmssZ", "yyMMddHHmmssZ"};
@@ -176,22 +176,22 @@ namespace VelreFen.Visa
 
         public bool ServerCertificateIsPerpetual
         {
-            get { return GetAttributeBoolean((NativeVisaAttribute)0x3FFF0273); }
+            get { return GetAttributeBoolean(NativeVisaAttribute.TcpipTlsServerCertificateIsPerpetual); }
         }
 
         public string ServerCertificateIssuerName
         {
-            get { return GetAttributeString(unchecked((NativeVisaAttribute)0xBFFF0270)); }
+            get { return GetAttributeString(NativeVisaAttribute.TcpipTlsServerCertificateIssuerName); }
         }
 
         public string ServerCertificateSubjectName
         {
-            get { return GetAttributeString(unchecked((NativeVisaAttribute)0xBFFF0271)); }
+            get { return GetAttributeString(NativeVisaAttribute.TcpipTlsServerCertificateSubjectName); }
         }
 
         public string TlsCipherSuite
         {
-            get { return GetAttributeString(unchecked((NativeVisaAttribute)0xBFFF0275)); }
+            get { return GetAttributeString(NativeVisaAttribute.TcpipTlsCipherSuite); }
         }
 
         #endregion

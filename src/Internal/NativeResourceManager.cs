@@ -231,13 +231,12 @@ namespace VelreFen.Visa.Internal
         {
             get
             {
-                // This is the same ID as RsFindResourceAttribute.Timeout. The value is in
-                // milliseconds and applies to the TCP/IP multicast search.
-                return this.GetAttributeInt32((NativeVisaAttribute)0x0FAF0001);
+                // The value is in milliseconds and applies to the TCP/IP multicast search.
+                return this.GetAttributeInt32((int)RsFindResourceAttribute.Timeout);
             }
             set
             {
-                this.SetAttributeInt32((NativeVisaAttribute)0x0FAF0001, value);
+                this.SetAttributeInt32((int)RsFindResourceAttribute.Timeout, value);
             }
         }
 

@@ -149,11 +149,11 @@ namespace VelreFen.Visa.Internal
                 ch, 0);
             NativeErrorHandler.CheckAndThrow(status);
 
-            // Enables queued-or-handler delivery mode 2 for I/O completion events; failure is
+            // Enables handler delivery for I/O completion events; failure is
             // tolerated only when the interface instance name starts with "RSIB", otherwise it
             // throws.
             status = NativeMethods.viEnableEvent(m_session.Handle, ViEventType.ViEventIoCompletion,
-                2, 0);
+                (short)ViEventMech.VI_HNDLR, 0);
 
             if (status < ViSuccess)
             {
