@@ -168,7 +168,7 @@ namespace VelreFen.Visa
         /// <remarks>Many attributes use the C ViUInt32 or ViInt32 data type. Thus, attributes such as, VI_ATTR_USB_SERIAL_NUM, VI_ATTR_VXI_VME_MEMORY_SIZE, and VI_ATTR_OPC_TIMEOUT, are still using these same short data types in VISA 5.0.<br/> <b>Native wrappers translate them into C#, which does not have a 32 bit unsigned integer type. Thus these native dataTypes must be cast to long. </b></remarks>
         public Int64 GetAttributeInt64(int attribute)
         {
-            return (Int64)(UInt32)GetAttributeInt32(attribute);
+            return (UInt32)GetAttributeInt32(attribute);
         }
 
         /// <summary>

@@ -201,13 +201,13 @@ namespace VelreFen.Visa
                 switch (value)
                 {
                     case SerialStopBitsMode.One:
-                        SetAttributeInt16(NativeVisaAttribute.Stopbits,(short)10);
+                        SetAttributeInt16(NativeVisaAttribute.Stopbits, 10);
                         break;
                     case SerialStopBitsMode.OneAndOneHalf:
-                        SetAttributeInt16(NativeVisaAttribute.Stopbits,(short)15);
+                        SetAttributeInt16(NativeVisaAttribute.Stopbits, 15);
                         break;
                     case SerialStopBitsMode.Two:
-                        SetAttributeInt16(NativeVisaAttribute.Stopbits,(short)20);
+                        SetAttributeInt16(NativeVisaAttribute.Stopbits, 20);
                         break;
                     default:
                         throw new ArgumentOutOfRangeException(nameof(value), value, @"Only values One/OneAndOneHalf/Two are allowed.");

@@ -67,8 +67,7 @@ namespace VelreFen.Visa
 
             _handle = 0;
 
-            int accessMode = (int)mode;            
-            int retVal = NativeMethods.viOpen(_parentRM.Handle, resourceName, accessMode, timeoutMilliseconds, out _handle);
+            int retVal = NativeMethods.viOpen(_parentRM.Handle, resourceName, (int)mode, timeoutMilliseconds, out _handle);
             // The resource name is added to the error text so a failed open identifies which
             // resource it was.
             NativeErrorHandler.CheckAndThrow(retVal, "Resource Name: '" + resourceName + "'");
@@ -134,7 +133,7 @@ namespace VelreFen.Visa
                 // status is not checked, so Close does not throw for a failed native close.
                 if (_parentRM.Handle != 0)
                 {
-                    int retVal = NativeMethods.viClose(_handle);
+                    NativeMethods.viClose(_handle);
                 }
                 _handle = 0;
             }

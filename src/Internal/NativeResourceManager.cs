@@ -38,7 +38,7 @@ namespace VelreFen.Visa.Internal
         {
             if (this.Handle != 0)
             {
-                int retVal = NativeMethods.viClose(this.Handle);
+                NativeMethods.viClose(this.Handle);
                 // Zeroing the handle makes repeated Close, Dispose or finalizer calls skip
                 // viClose.
                 this.Handle = 0;
@@ -169,7 +169,6 @@ namespace VelreFen.Visa.Internal
 
         public bool GetLxiResourceAttributes(int listHandle, out string manufacturer, out string model, out string serialNumber, out string version, out string description, out string hostName)
         {
-            manufacturer = "";
             manufacturer = GetFindListAttributeString(listHandle, RsFindResourceAttribute.LxiManufacturer);
 
             // An empty manufacturer marks an entry without LXI data. Every out value is then
@@ -224,7 +223,7 @@ namespace VelreFen.Visa.Internal
 
         public void CloseListHandle(int listHandle)
         {
-            int retVal = NativeMethods.viClose(listHandle);
+            NativeMethods.viClose(listHandle);
         }
 
         public int TcpIpSearchTimeout

@@ -135,18 +135,17 @@ namespace VelreFen.Visa.Internal
             asyncResults = new Dictionary<int, NativeVisaAsyncResult>();
 
             // Keep the delegate first so it ISN'T collected before the callback is complete
-            NativeMethods.ViEventHandler ch = new NativeMethods.ViEventHandler(this.IoCompletionCallback);
             // The delegate is kept in a field so it stays reachable as long as this object, which
             // its session holds, and native code may call it; if it were collected, the driver
             // would call through a dangling function pointer. The GC handle is weak, because a
             // strong one would root this object and its session, so neither would be finalized
             // and the native session never closed. The finalizer frees it.
-            m_callback = ch;
-            m_gchCallback = GCHandle.Alloc(ch, GCHandleType.Weak);
+            m_callback = new NativeMethods.ViEventHandler(this.IoCompletionCallback);
+            m_gchCallback = GCHandle.Alloc(m_callback, GCHandleType.Weak);
 
             int status;
             status = NativeMethods.viInstallHandler(m_session.Handle, ViEventType.ViEventIoCompletion,
-                ch, 0);
+                m_callback, 0);
             NativeErrorHandler.CheckAndThrow(status);
 
             // Enables handler delivery for I/O completion events; failure is
@@ -299,15 +298,13 @@ namespace VelreFen.Visa.Internal
             // cannot look up this job id before it is registered.
             lock (asyncResults)
             {
-                var myAsyncResult = new NativeVisaAsyncResult(ref buffer)
+                var asyncResult = new NativeVisaAsyncResult(ref buffer)
                 {
                     IsRead = true,
                     AsyncState = state,
                     Callback = callback,
                     Index = index
                 };
-
-                var asyncResult = myAsyncResult;
 
                 m_startingResult = asyncResult;
                 status = NativeMethods.viReadAsync(m_session.Handle,
@@ -438,14 +435,13 @@ namespace VelreFen.Visa.Internal
 
             int status;
             int retCount;
-            var myAsyncResult = new NativeVisaAsyncResult(ref buffer)
+            var asyncResult = new NativeVisaAsyncResult(ref buffer)
             {
                 IsRead = false,
                 AsyncState = state,
                 Index = index,
                 Callback = callback
             };
-            var asyncResult = myAsyncResult;
 
             // As with BeginRead, the lock spans the native call and registration so completion
             // cannot overtake the Add.
@@ -502,8 +498,7 @@ namespace VelreFen.Visa.Internal
         {
             long byteCount = this.EndRead(result);
             // ASCII decoding of the byteCount bytes the read stored from Index on.
-            var resultString = System.Text.Encoding.ASCII.GetString(result.Buffer, (int)result.Index, (int)byteCount);
-            return resultString;
+            return System.Text.Encoding.ASCII.GetString(result.Buffer, (int)result.Index, (int)byteCount);
         }
 
         #endregion
@@ -647,8 +642,7 @@ namespace VelreFen.Visa.Internal
             int bytesRead;
             var bytesReadList = new System.Collections.Generic.LinkedList<Tuple<int, byte[]>>();
             this.Read(count, out readStatus, out bytesRead, ref bytesReadList);
-            var retVal = _Combine(bytesReadList, bytesRead);
-            return retVal;
+            return _Combine(bytesReadList, bytesRead);
 
         }
 
