@@ -171,11 +171,11 @@ namespace VelreFen.Visa
                 // subscribers are just added to the delegate list.
                 if (_serviceRequestDelegate == null || _serviceRequestDelegate.GetInvocationList().Length == 0)
                 {
-                    int port = 0;
+                    int userHandle = 0;
 
                     // install the event handler if it's not already there
                     _callbackRoutine = ServiceRequestCallback;
-                    int status = NativeMethods.viInstallHandler(Handle, ViEventType.ViEventServiceRequest, _callbackRoutine, port);
+                    int status = NativeMethods.viInstallHandler(Handle, ViEventType.ViEventServiceRequest, _callbackRoutine, userHandle);
                     NativeErrorHandler.CheckAndThrow(status);
 
                     // enable event on the session
@@ -192,7 +192,7 @@ namespace VelreFen.Visa
                 // delegate was never subscribed.
                 if (_serviceRequestDelegate == null || _serviceRequestDelegate.GetInvocationList().Length == 0)
                 {
-                    int port = 0;
+                    int userHandle = 0;
 
                     // The event is disabled before the handler is uninstalled, so no callback can
                     // fire into a handler that is being removed.
@@ -204,7 +204,7 @@ namespace VelreFen.Visa
                         return;
 
                     // This is skipped when the native layer reports the event as already disabled.
-                    status = NativeMethods.viUninstallHandler(Handle, ViEventType.ViEventServiceRequest, _callbackRoutine, port);
+                    status = NativeMethods.viUninstallHandler(Handle, ViEventType.ViEventServiceRequest, _callbackRoutine, userHandle);
                     NativeErrorHandler.CheckAndThrow(status);
                 }
             }

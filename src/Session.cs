@@ -276,10 +276,10 @@ namespace VelreFen.Visa
         /// <returns>Current attribute state</returns>
         public int GetAttributeInt32(int attribute)
         {
-            int retVal;
-            int status = NativeMethods.viGetAttribute(Handle, attribute, out retVal);
+            int value;
+            int status = NativeMethods.viGetAttribute(Handle, attribute, out value);
             NativeErrorHandler.CheckAndThrow(status);
-            return retVal;
+            return value;
         }
         /// <summary>
         /// Retrieves the state of a session attribute.
@@ -319,11 +319,11 @@ namespace VelreFen.Visa
         {
             // size sets the initial capacity of the buffer handed to the native call.
             // GetAttributeString always passes MaxAttributeStringSize (1024).
-            StringBuilder retVal = new StringBuilder(size);
-            int status = NativeMethods.viGetAttribute(Handle, attribute, retVal);
+            StringBuilder attributeValue = new StringBuilder(size);
+            int status = NativeMethods.viGetAttribute(Handle, attribute, attributeValue);
             // The text is taken before the status check. If the check throws, the partly filled
             // buffer is discarded.
-            string result = retVal.ToString();
+            string result = attributeValue.ToString();
             NativeErrorHandler.CheckAndThrow(status);
             return result;
         }
@@ -649,12 +649,12 @@ namespace VelreFen.Visa
         /// <returns>The access key assigned by the driver.</returns>
         public String LockResource(int timeoutMilliseconds, String sharedKey)
         {
-            StringBuilder retVal = new StringBuilder(MaxAttributeStringSize);
+            StringBuilder accessKey = new StringBuilder(MaxAttributeStringSize);
             // This is a shared lock. sharedKey is the requested key, and the key the driver grants
             // is written into the 1024-character buffer and returned.
-            int status = NativeMethods.viLock(Handle, (int)LockType.Shared, timeoutMilliseconds, sharedKey, retVal);
+            int status = NativeMethods.viLock(Handle, (int)LockType.Shared, timeoutMilliseconds, sharedKey, accessKey);
             NativeErrorHandler.CheckAndThrow(status);
-            return retVal.ToString();
+            return accessKey.ToString();
         }
         /// <summary>
         /// Establishes a mechanism for sharing the ability to perform various operation and 
@@ -684,10 +684,10 @@ namespace VelreFen.Visa
             {
                 throw new ArgumentOutOfRangeException("timeoutMilliseconds");
             }
-            StringBuilder retVal = new StringBuilder(MaxAttributeStringSize);
+            StringBuilder accessKey = new StringBuilder(MaxAttributeStringSize);
             // An exclusive lock passes an empty requested key. The driver's returned key is not
             // used.
-            int status = NativeMethods.viLock(Handle, (int)LockType.Exclusive, timeoutMilliseconds, "", retVal);
+            int status = NativeMethods.viLock(Handle, (int)LockType.Exclusive, timeoutMilliseconds, "", accessKey);
             NativeErrorHandler.CheckAndThrow(status);
         }
         /// <summary>

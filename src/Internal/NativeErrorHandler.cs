@@ -99,12 +99,12 @@ namespace VelreFen.Visa.Internal
                 $"Native VISA error code: {GetMacroNameFromStatusCode(result)} ({result})";
             // The layout is the optional context on its own line, then the code line, e.g.
             // "\nOpening\nNative VISA error code: NAME (-1073807343)".
-            string context1 = $"{contextPrefix}\n{errorCodeInfo}";
+            string contextAndCode = $"{contextPrefix}\n{errorCodeInfo}";
 
             switch (result)
             {
                 case unchecked((int)0xBFFF0011): // VI_ERROR_RSRC_NFOUND
-                    throw new NativeVisaException(result, $"Invalid Resource or the instrument is not available.{context1}");
+                    throw new NativeVisaException(result, $"Invalid Resource or the instrument is not available.{contextAndCode}");
                 case unchecked((int)0xBFFF0015): // VI_ERROR_TMO
                     // The session timeout is read only when a session was passed; the context-only
                     // overloads get the shorter text.
@@ -113,12 +113,12 @@ namespace VelreFen.Visa.Internal
                         : "Timeout occurred.";
                     // Timeouts raise IOTimeoutException instead of NativeVisaException, so callers
                     // can catch them separately.
-                    throw new IOTimeoutException(-1, new byte[0], $"{message}{context1}");
+                    throw new IOTimeoutException(-1, new byte[0], $"{message}{contextAndCode}");
                 case unchecked((int)0xBFFF0012): // VI_ERROR_INV_RSRC_NAME
-                    throw new NativeVisaException(result, $"Invalid Resource name.{context1}");
+                    throw new NativeVisaException(result, $"Invalid Resource name.{contextAndCode}");
                 default:
                     // Any other negative code carries only the context and code text.
-                    throw new NativeVisaException(result, context1);
+                    throw new NativeVisaException(result, contextAndCode);
             }
         }
 

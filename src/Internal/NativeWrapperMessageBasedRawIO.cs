@@ -403,8 +403,8 @@ namespace VelreFen.Visa.Internal
             var myAsciiEncoding = System.Text.Encoding.GetEncoding("us-ascii",
                 System.Text.EncoderFallback.ExceptionFallback,
                 System.Text.DecoderFallback.ExceptionFallback);
-            byte[] m_buffer = myAsciiEncoding.GetBytes(buffer);
-            return BeginWrite(m_buffer, callback, state);
+            byte[] bytes = myAsciiEncoding.GetBytes(buffer);
+            return BeginWrite(bytes, callback, state);
 
         }
 
@@ -483,8 +483,8 @@ namespace VelreFen.Visa.Internal
                 throw new System.ArgumentNullException("result");
             // WaitOne with no timeout blocks until the completion callback signals, so it only
             // returns true; the abort branch is reached only if a wait handle reports otherwise.
-            bool timeout = result.AsyncWaitHandle.WaitOne();
-            if (timeout == false)
+            bool signaled = result.AsyncWaitHandle.WaitOne();
+            if (signaled == false)
             {
                 NativeErrorHandler.CheckAndThrow(ViErrorAbort, m_session, "Operation: EndRead"); 
             }
@@ -509,8 +509,8 @@ namespace VelreFen.Visa.Internal
         {
             if (result == null)
                 throw new System.ArgumentNullException("result");
-            bool timeout = result.AsyncWaitHandle.WaitOne();
-            if (timeout == false)
+            bool signaled = result.AsyncWaitHandle.WaitOne();
+            if (signaled == false)
             {
                 NativeErrorHandler.CheckAndThrow(ViErrorAbort, m_session, "Operation: EndWrite");
             }
@@ -710,7 +710,7 @@ namespace VelreFen.Visa.Internal
                     throw new System.ArgumentOutOfRangeException("count");
             }
             var chunkSize = _GetChunkSize(0);
-            var retVal_inner = new StringBuilder(chunkSize);
+            var text = new StringBuilder(chunkSize);
 
             var readBuffer = new StringBuilder(chunkSize);
 
@@ -718,11 +718,11 @@ namespace VelreFen.Visa.Internal
             int bytesToRead;
             int readCnt;
             while ((status == ViSuccessMaxCnt) &&
-                (retVal_inner.Length < count))
+                (text.Length < count))
             {
                 bytesToRead = chunkSize;
                 if (count < Int64.MaxValue)
-                    bytesToRead = Math.Min(bytesToRead, (int)count - retVal_inner.Length);
+                    bytesToRead = Math.Min(bytesToRead, (int)count - text.Length);
 
                 readBuffer.Clear();
                 readBuffer.EnsureCapacity(chunkSize);
@@ -733,14 +733,14 @@ namespace VelreFen.Visa.Internal
                 chunkSize = _GetChunkSize(chunkSize);
 
                 var tmpStr = readBuffer.ToString(0, readCnt);
-                retVal_inner.Append(tmpStr);
+                text.Append(tmpStr);
 
                 if (status >= 0)
                 {
                 }
                 else if (readCnt > 0)
                 {
-                    var tmpStrOne = retVal_inner.ToString(0, Math.Min(50, retVal_inner.Length));
+                    var dataRead = text.ToString(0, Math.Min(50, text.Length));
                     // Timeouts on serial sessions and any error on raw TCP sockets add a hint
                     // about enabling a line-feed termination character, since these interfaces do
                     // not end messages on their own.
@@ -749,12 +749,12 @@ namespace VelreFen.Visa.Internal
                         (m_session.HardwareInterfaceType == HardwareInterfaceType.Tcp &&
                          m_session.ResourceClass == "SOCKET"))
                     {
-                        var strmsg = string.Format("Operation: ReadString.\nThe data read: '{0}'\n. Make sure you set the rmSession.TerminationCharacterEnabled=true and rmSession.TerminationCharacter=10\n", tmpStrOne);
+                        var strmsg = string.Format("Operation: ReadString.\nThe data read: '{0}'\n. Make sure you set the rmSession.TerminationCharacterEnabled=true and rmSession.TerminationCharacter=10\n", dataRead);
                         NativeErrorHandler.CheckAndThrow(status, m_session, strmsg);
                     }
                     else
                     {
-                        var strmsg = string.Format("Operation: ReadString.\nThe data read: '{0}'.\n", tmpStrOne);
+                        var strmsg = string.Format("Operation: ReadString.\nThe data read: '{0}'.\n", dataRead);
                         NativeErrorHandler.CheckAndThrow(status, m_session, strmsg);
                     }
                 }
@@ -766,7 +766,7 @@ namespace VelreFen.Visa.Internal
             }
 
             readStatus = ConvertToReadStatus(status);
-            return retVal_inner.ToString();
+            return text.ToString();
         }
         #endregion
 
@@ -795,8 +795,8 @@ namespace VelreFen.Visa.Internal
             var ascii = System.Text.Encoding.GetEncoding("us-ascii",
                 System.Text.EncoderFallback.ExceptionFallback,
                 System.Text.DecoderFallback.ExceptionFallback);
-            var m_buffer = ascii.GetBytes(buffer);
-            Write(m_buffer);
+            var bytes = ascii.GetBytes(buffer);
+            Write(bytes);
         }
 
         public unsafe void Write(byte* buffer, long index, long count)
