@@ -134,7 +134,6 @@ namespace VelreFen.Visa.Internal
             ReadBufferSize = 4096;
             asyncResults = new Dictionary<int, NativeVisaAsyncResult>();
 
-            // Keep the delegate first so it ISN'T collected before the callback is complete
             // The delegate is kept in a field so it stays reachable as long as this object, which
             // its session holds, and native code may call it; if it were collected, the driver
             // would call through a dangling function pointer. The GC handle is weak, because a
@@ -314,19 +313,19 @@ namespace VelreFen.Visa.Internal
                 m_startingResult = null;
                 NativeErrorHandler.CheckAndThrow(status, m_session, "viReadAsync");
 
-                // A job that already completed inside the native call keeps its own status and is
-                // not registered.
-                if (!asyncResult.IsCompleted)
-                    asyncResult.Status = status;
                 asyncResult.JobId = retCount;
                 if (status == ViSuccessSync)
                 {
                     asyncResult.CompletedSynchronously = true;
                 }
-                // The driver's returned job id is the dictionary key; Add throws if that id is
-                // already pending.
+                // A job that already completed inside the native call keeps its own status and is
+                // not registered. The driver's returned job id is the dictionary key; Add throws
+                // if that id is already pending.
                 if (!asyncResult.IsCompleted)
+                {
+                    asyncResult.Status = status;
                     asyncResults.Add(retCount, asyncResult);
+                }
 
                 return asyncResult;
             }
@@ -455,17 +454,18 @@ namespace VelreFen.Visa.Internal
                 m_startingResult = null;
                 NativeErrorHandler.CheckAndThrow(status, m_session, "BeginWrite");
 
-                // A job that already completed inside the native call keeps its own status and is
-                // not registered.
-                if (!asyncResult.IsCompleted)
-                    asyncResult.Status = status;
                 asyncResult.JobId = retCount;
                 if (status == ViSuccessSync)
                 {
                     asyncResult.CompletedSynchronously = true;
                 }
+                // A job that already completed inside the native call keeps its own status and is
+                // not registered.
                 if (!asyncResult.IsCompleted)
+                {
+                    asyncResult.Status = status;
                     asyncResults.Add(retCount, asyncResult);
+                }
             }
             return asyncResult;
         }
